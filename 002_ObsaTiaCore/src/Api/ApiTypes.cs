@@ -459,3 +459,311 @@ public sealed class ApiErrorDto
     public string Code { get; set; } = "";
     public string Message { get; set; } = "";
 }
+
+// ------------------------------------------------------------ session
+
+public sealed class DeviceInfo
+{
+    public string Name { get; set; } = "";
+    public string Os { get; set; } = "";
+    public string AppVersion { get; set; } = "";
+}
+
+public sealed class MemberInfo
+{
+    /// <summary>
+    /// The user id; an operator row points back to it through OperatorDto.UserId.
+    /// </summary>
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Role { get; set; } = "";
+    /// <summary>
+    /// The extension; empty for an account that takes no calls.
+    /// </summary>
+    public string? Ext { get; set; }
+}
+
+public sealed class PhoneLine
+{
+}
+
+// ------------------------------------------------------------ crm
+
+public sealed class ContactDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Phone { get; set; } = "";
+    public string? Company { get; set; }
+    public string Stage { get; set; } = "";
+    /// <summary>
+    /// An operator row id or a user id; both resolve through Workspace.OperatorNames.
+    /// </summary>
+    public string? OwnerId { get; set; }
+    public int Calls { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public DateTimeOffset? LastActivityAt { get; set; }
+    public string Source { get; set; } = "";
+}
+
+public sealed class ContactInput
+{
+    public string Name { get; set; } = "";
+    public string Phone { get; set; } = "";
+}
+
+public sealed class PipelineStageDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    /// <summary>
+    /// open | won | lost.
+    /// </summary>
+    public string Kind { get; set; } = "open";
+    public string Color { get; set; } = "";
+    public int Position { get; set; }
+}
+
+public sealed class PipelineDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public List<PipelineStageDto> Stages { get; set; } = new();
+}
+
+public sealed class ConversationDto
+{
+    public string Id { get; set; } = "";
+    public string ChannelKind { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string HandledBy { get; set; } = "";
+    public string? AssigneeName { get; set; }
+    public string LastMessage { get; set; } = "";
+    public DateTimeOffset LastMessageAt { get; set; }
+}
+
+public sealed class CampaignDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string CallerKind { get; set; } = "";
+    public string Status { get; set; } = "";
+    public CampaignStatsDto Stats { get; set; } = new();
+}
+
+public sealed class OperatorDto
+{
+    /// <summary>
+    /// The operator row id; UserId is the member behind it.
+    /// </summary>
+    public string Id { get; set; } = "";
+    public string UserId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Extension { get; set; } = "";
+    public bool Active { get; set; }
+    public bool Online { get; set; }
+    public bool Busy { get; set; }
+    public bool Paused { get; set; }
+    public string Status { get; set; } = "offline";
+}
+
+public sealed class NotificationDto
+{
+    public string Title { get; set; } = "";
+    public string Body { get; set; } = "";
+    public bool Read { get; set; }
+    public DateTimeOffset? UpdatedAt { get; set; }
+}
+
+// ------------------------------------------------------------ coaching parts
+
+public sealed class CoachMoment
+{
+    public string Customer { get; set; } = "";
+    public string Operator { get; set; } = "";
+    public string Better { get; set; } = "";
+    /// <summary>
+    /// The real call the moment comes from; null when there is nothing to listen to.
+    /// </summary>
+    public string? CallId { get; set; }
+    /// <summary>
+    /// Second in the recording.
+    /// </summary>
+    public int At { get; set; }
+}
+
+public sealed class CoachStrength
+{
+    public string Title { get; set; } = "";
+    public string Detail { get; set; } = "";
+}
+
+public sealed class CriterionScore
+{
+    public string Name { get; set; } = "";
+    public int Score { get; set; }
+    public string Note { get; set; } = "";
+}
+
+public sealed class TranscriptTurn
+{
+    /// <summary>
+    /// "operator" for the agent; anything else is the customer.
+    /// </summary>
+    public string Role { get; set; } = "";
+    public string Text { get; set; } = "";
+    /// <summary>
+    /// Seconds from the start of the recording.
+    /// </summary>
+    public double At { get; set; }
+}
+
+public sealed class PracticePersona
+{
+    public string Name { get; set; } = "";
+    public string Brief { get; set; } = "";
+}
+
+public sealed class PracticeSummary
+{
+    public string Id { get; set; } = "";
+    public string Scenario { get; set; } = "";
+    public DateTimeOffset StartedAt { get; set; }
+    public int? Score { get; set; }
+}
+
+// ------------------------------------------------------------ results
+
+/// <summary>
+/// One period's figures; a null percentage or score means there was nothing to measure.
+/// </summary>
+public sealed class CoachStats
+{
+    public int Calls { get; set; }
+    public int Inbound { get; set; }
+    public int Outbound { get; set; }
+    public int TalkSec { get; set; }
+    public int Offered { get; set; }
+    public int Connected { get; set; }
+    public int? AnsweredPct { get; set; }
+    public int Conversions { get; set; }
+    public long Revenue { get; set; }
+    public int? AvgScore { get; set; }
+    public int Scored { get; set; }
+}
+
+public sealed class CoachGoalProgress
+{
+    /// <summary>
+    /// calls | conversions | revenue | score.
+    /// </summary>
+    public string Metric { get; set; } = "";
+    /// <summary>
+    /// day | week.
+    /// </summary>
+    public string Period { get; set; } = "";
+    public long Value { get; set; }
+    public long Target { get; set; }
+    /// <summary>
+    /// May pass 100 once the goal is beaten.
+    /// </summary>
+    public int Pct { get; set; }
+    public bool Done { get; set; }
+}
+
+public sealed class CoachStreak
+{
+    public int Current { get; set; }
+}
+
+public sealed class CoachRecord
+{
+    public long Value { get; set; }
+}
+
+public sealed class CoachRecords
+{
+    public int BestStreak { get; set; }
+    public CoachRecord? DayCalls { get; set; }
+    public CoachRecord? DayConversions { get; set; }
+    public CoachRecord? WeekConversions { get; set; }
+}
+
+public sealed class CoachRank
+{
+    public int Position { get; set; }
+    public int Of { get; set; }
+}
+
+public sealed class CoachBadge
+{
+    public string Code { get; set; } = "";
+    public int Count { get; set; }
+    public string LastDay { get; set; } = "";
+}
+
+public sealed class CoachResults
+{
+    /// <summary>
+    /// The newest coach event at the time of this summary; the event loop starts after it.
+    /// </summary>
+    public long LastEventId { get; set; }
+    public string Currency { get; set; } = "UZS";
+    public CoachStats Today { get; set; } = new();
+    public CoachStats Week { get; set; } = new();
+    public CoachStats Month { get; set; } = new();
+    public List<CoachGoalProgress> Goals { get; set; } = new();
+    public CoachStreak? Streak { get; set; }
+    public CoachRecords Records { get; set; } = new();
+    public CoachRank? Rank { get; set; }
+    public List<CoachBadge> Badges { get; set; } = new();
+    public List<CoachBadge> RecentBadges { get; set; } = new();
+}
+
+public sealed class CoachEventDetail
+{
+    public string Code { get; set; } = "";
+    public long? Amount { get; set; }
+    public string? Title { get; set; }
+    public string? Currency { get; set; }
+}
+
+public sealed class CoachEvent
+{
+    /// <summary>
+    /// sale | deal_won | badge | goal | record.
+    /// </summary>
+    public string Kind { get; set; } = "";
+    public bool Mine { get; set; }
+    public bool Celebrate { get; set; }
+    public CoachEventDetail Detail { get; set; } = new();
+}
+
+public sealed class CoachEvents
+{
+    /// <summary>
+    /// The cursor for the next poll; 0 when the server reports no position.
+    /// </summary>
+    public long Last { get; set; }
+    public List<CoachEvent> Events { get; set; } = new();
+}
+
+public sealed class CoachLeaderRow
+{
+    public int Rank { get; set; }
+    public string Name { get; set; } = "";
+    public bool Me { get; set; }
+    public int Conversions { get; set; }
+    public int Calls { get; set; }
+    public long Revenue { get; set; }
+}
+
+public sealed class CoachLeaderboard
+{
+    /// <summary>
+    /// False when the team's names are hidden from operators.
+    /// </summary>
+    public bool Names { get; set; }
+    public int Of { get; set; }
+    public List<CoachLeaderRow> Rows { get; set; } = new();
+}

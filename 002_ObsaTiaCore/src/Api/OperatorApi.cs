@@ -19,14 +19,14 @@ public sealed class OperatorApi
     public System.Threading.Tasks.Task<PracticeState> PracticeStateAsync(System.Threading.CancellationToken ct = default) => _c.GetAsync<PracticeState>("/api/coach/practice", ct);
     public System.Threading.Tasks.Task<PracticeStartDto> StartPracticeAsync(string scenario, string language, System.Threading.CancellationToken ct = default) => _c.PostAsync<PracticeStartDto>("/api/coach/practice", new { scenario, language }, ct);
     public System.Threading.Tasks.Task<PracticeSessionDto> PracticeAsync(string id, System.Threading.CancellationToken ct = default) => _c.GetAsync<PracticeSessionDto>("/api/coach/practice/" + Q(id), ct);
-    public System.Threading.Tasks.Task<PracticeSessionDto> EndPracticeAsync(string id, string conversationId, System.Threading.CancellationToken ct = default) => _c.PostAsync<PracticeSessionDto>("/api/coach/practice/" + Q(id) + "/end", new { conversationId }, ct);
-    public System.Threading.Tasks.Task<NotificationList> NotificationsAsync(int limit = 30, System.Threading.CancellationToken ct = default) => _c.GetAsync<NotificationList>($"/api/notifications?limit={limit}&lang={Text.L.Lang}", ct);
+    public System.Threading.Tasks.Task<PracticeSessionDto> EndPracticeAsync(string id, string? conversationId, System.Threading.CancellationToken ct = default) => _c.PostAsync<PracticeSessionDto>("/api/coach/practice/" + Q(id) + "/end", new { conversationId }, ct);
+    public System.Threading.Tasks.Task<NotificationList> NotificationsAsync(int limit = 30, System.Threading.CancellationToken ct = default) => _c.GetAsync<NotificationList>($"/api/notifications?limit={limit}&lang={L.Lang}", ct);
     public System.Threading.Tasks.Task<NotificationUnread> UnreadAsync(System.Threading.CancellationToken ct = default) => _c.GetAsync<NotificationUnread>("/api/notifications/unread", ct);
     /// <summary>
     /// A null ids list sends {all = true}, which marks every notification read; an empty list sends
     /// {ids: []} instead.
     /// </summary>
-    public System.Threading.Tasks.Task<NotificationUnread> ReadNotificationsAsync(System.Collections.Generic.IEnumerable<string>? ids, System.Threading.CancellationToken ct = default) => _c.PostAsync<NotificationUnread>("/api/notifications/read", ids != null ? (object)new { ids } : new { all = true }, ct);
+    public System.Threading.Tasks.Task<NotificationUnread> ReadNotificationsAsync(System.Collections.Generic.IEnumerable<string>? ids = null, System.Threading.CancellationToken ct = default) => _c.PostAsync<NotificationUnread>("/api/notifications/read", ids != null ? (object)new { ids } : new { all = true }, ct);
     public OperatorApi(ApiClient client) { _c = client; }
     public ApiClient Client => _c;
 
@@ -65,7 +65,7 @@ public sealed class OperatorApi
         return new StatusDto { Status = legacy.Paused ? "break" : "available" };
     }
 
-    public async System.Threading.Tasks.Task<StatusDto> SetStatusAsync(OperatorStatus status, string reason, System.Threading.CancellationToken ct = default)
+    public async System.Threading.Tasks.Task<StatusDto> SetStatusAsync(OperatorStatus status, string? reason, System.Threading.CancellationToken ct = default)
     {
         // The reason is only sent for Break; it is dropped for Available and Offline.
         var body = new StatusDto { Status = StatusText.Api(status), Reason = status == OperatorStatus.Break ? reason : null };

@@ -526,7 +526,7 @@ public sealed class PracticeCall : IDisposable
 
         // A clean close within 3 s of MaxSeconds is counted as the time limit; with 300 s, a close
         // at 297 s or later reports Timeout.
-        var reason = seconds >= MaxSeconds - 3 ? PracticeEndReason.Timeout : PracticeEndReason.Completed;
+        var reason = seconds >= MaxSeconds - 3 ? PracticeEndReason.Timeout : PracticeEndReason.Server;
 
         // Let the last words finish, but never play out an unbounded backlog, and stop at once on
         // any other end requested meanwhile.

@@ -1,10 +1,5 @@
 namespace ObsaTia.Core.Coach;
 
-public enum PracticeEndReason
-{
-    AgentClosed, UserEnded, MaxDuration, Error
-}
-
 public sealed record PracticeStartInfo(
     string SignedUrl,
     IReadOnlyDictionary<string, string> DynamicVariables,
@@ -12,12 +7,11 @@ public sealed record PracticeStartInfo(
     int MaxSeconds,
     string? Language = null);
 
-public enum PracticeRole { Agent, User }
 public sealed record PracticeLine(PracticeRole Role, string Text, double At, bool Correction = false)
 {
     /// <summary>
-    /// The agent is labelled "operator" and the user is labelled "customer".
+    /// The operator is labelled "operator" and the AI customer "customer".
     /// </summary>
-    public string RoleKey => Role == PracticeRole.Agent ? "operator" : "customer";
+    public string RoleKey => Role == PracticeRole.Operator ? "operator" : "customer";
 }
 public sealed record PracticeEnded(PracticeEndReason Reason, string? ConversationId, double Seconds, string? Error);

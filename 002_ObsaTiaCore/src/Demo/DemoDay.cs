@@ -65,28 +65,28 @@ public static class DemoDay
             {
                 new(QueueKind.Missed, 1, "Bekzod Tursunov", "998935550011",
                     L.T("queue.missedTimes", ("n", 2)), "34 daq", L.T("stage.contacted"),
-                    "#3390EC", "", "BT", "Bekzod Tursunov", HasRecording: true),
+                    "#3390EC", "", "BT", "Bekzod Tursunov", Known: true),
                 new(QueueKind.Task, 1, "Javlon Ergashev", "998998104455",
                     "Yetkazib berish sanasini tasdiqlash", "3 soat", L.T("stage.customer"),
-                    "#14A06B", "Chilonzor Kafe", "JE", "Javlon Ergashev", HasRecording: true),
+                    "#14A06B", "Chilonzor Kafe", "JE", "Javlon Ergashev", Known: true),
                 new(QueueKind.Missed, 2, PhonePretty("998974120833"), "998974120833",
                     L.T("queue.missedOnce"), "49 daq", L.T("incoming.unknown"),
-                    "#8B8FA7", "", Initials: "33", "998974120833"),
+                    "#8B8FA7", "", Initials: "33", "998974120833", Known: false),
                 new(QueueKind.Task, 2, "Sardor Rahimov", "998901234567",
                     "Narx taklifini yuborish", "15:00", L.T("stage.interested"),
-                    "#E08A00", "33,4 mln soʻm", "SR", "Sardor Rahimov", HasRecording: true),
+                    "#E08A00", "33,4 mln soʻm", "SR", "Sardor Rahimov", Known: true),
                 new(QueueKind.Missed, 2, "Nodira Xolmatova", "998977208814",
                     L.T("queue.missedOnce"), "2 soat", L.T("stage.customer"),
-                    "#14A06B", "Smart Ofis", "NX", "Nodira Xolmatova", HasRecording: true),
+                    "#14A06B", "Smart Ofis", "NX", "Nodira Xolmatova", Known: true),
                 new(QueueKind.Campaign, 3, "Yangi yil chegirmasi", "998911187309",
                     L.T("queue.campaignNext", ("n", 128)), "", "",
-                    "#8B7BFF", "Feruza Abdullayeva", "FA", "Feruza Abdullayeva", HasRecording: true),
+                    "#8B7BFF", "Feruza Abdullayeva", "FA", "Feruza Abdullayeva", Known: true),
                 new(QueueKind.Task, 3, "Gulnora Saidova", "998903318822",
                     "Katalog boʻyicha qayta qoʻngʻiroq", "16:30", L.T("stage.interested"),
-                    "#E08A00", "", "GS", "Gulnora Saidova", HasRecording: true),
+                    "#E08A00", "", "GS", "Gulnora Saidova", Known: true),
                 new(QueueKind.Missed, 3, "Oybek Nazarov", "998946671203",
                     L.T("queue.missedOnce"), "3 soat", L.T("stage.new"),
-                    "#8B7BFF", "Buxoro Mehmonxonasi", "ON", "Oybek Nazarov", HasRecording: true),
+                    "#8B7BFF", "Buxoro Mehmonxonasi", "ON", "Oybek Nazarov", Known: true),
             };
 
         var team = new List<TeamMate>
@@ -101,12 +101,12 @@ public static class DemoDay
 
         // Call and sales goals read the same day figures as the KPI cards, so both views agree.
         var motivation = new Motivation(
-            Current: 4,
-            Next: 9,
-            Left: 2,
-            YourStreak: 6,
-            BestStreak: 1,
-            BadgeHint: L.T("badge.answered10"),
+            Streak: 4,
+            BestStreak: 9,
+            Rank: 2,
+            RankOf: 6,
+            SalesToFirst: 1,
+            Badge: L.T("badge.answered10"),
             Goals: new List<(string, double, double, string)>
             {
                 (L.T("kpi.calls"), s.Calls, 60, $"{s.Calls} / 60"),

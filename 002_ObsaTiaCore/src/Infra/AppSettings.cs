@@ -32,9 +32,9 @@ public sealed class AppSettings
     public DateTimeOffset? ShiftStart { get; set; }
 
     /// <summary>
-    /// A struct, so a file without it gives the default placement, never null.
+    /// Null in a file without it, which gives the default placement.
     /// </summary>
-    public WindowPlace Window { get; set; }
+    public WindowPlace? Window { get; set; }
 
     /// True for THIS launch only: never read from the JSON, and while set, Save writes nothing.
     [JsonIgnore]

@@ -10,13 +10,13 @@ public readonly record struct ThemeParts(bool ChromeDark, bool WorkDark);
 public static class Themes
 {
     /// <summary>
-    /// System is resolved from Windows to Dark or Light only; it never resolves to TwoTone.
+    /// Auto is resolved from Windows to Dark or Light only; it never resolves to TwoTone.
     /// </summary>
-    public static Appearance Resolve(Appearance a, bool windowsDark) => a == Appearance.System
+    public static Appearance Resolve(Appearance a, bool windowsDark) => a == Appearance.Auto
         ? windowsDark ? Appearance.Dark : Appearance.Light : a;
 
     /// <summary>
-    /// Anything unlisted, System included, paints fully dark; pass a resolved value.
+    /// Anything unlisted, Auto included, paints fully dark; pass a resolved value.
     /// </summary>
     public static ThemeParts Parts(Appearance resolved) => resolved switch
     {
@@ -35,7 +35,7 @@ public static class Themes
         };
 
     /// <summary>
-    /// System has no own key here and falls to the "auto" label.
+    /// Auto has no own key here and falls to the "auto" label.
     /// </summary>
     public static string Name(Appearance a) => a switch
     {

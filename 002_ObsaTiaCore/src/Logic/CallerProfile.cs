@@ -8,6 +8,11 @@ namespace ObsaTia.Core.Logic;
 public sealed record PastCall(string Id, bool Outbound, bool Missed, DateTimeOffset At,
     double? TalkSeconds, string OperatorName, int? Score, string Summary);
 
+/// <summary>One open deal as the card shows it, with its stage's place on the pipeline rail
+/// (StagePos of StageCount; -1 and 0 when the stage is off the rail).</summary>
+public sealed record DealView(string Id, string Title, long Amount, string Currency, string StageId,
+    string StageName, string StageColor, string PipelineId, int StagePos, int StageCount);
+
 /// <summary>
 /// Everything the operator sees about who is on the line &mdash; gathered once per
 /// call (or once per click), then rendered many times. Builds instantly from a
@@ -194,7 +199,7 @@ public sealed class CallerProfile
     /// </summary>
     public static async Task<CallerProfile> ForContactAsync(OperatorApi api, string number, ContactDto contact,
         IReadOnlyDictionary<string, string> operatorNames, IReadOnlyList<PipelineDto> pipelines,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Each task carries its own empty fallback, so one failed request does not sink the card.
         static async Task<T> soft<T>(Task<T> t, T fallback)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using ObsaTia.Core.Models;
 using ObsaTia.Core.Text;
 
 namespace ObsaTia.Core.Logic;
@@ -11,7 +10,7 @@ public sealed record Kpi(
     string Key, string Icon, string Label, string Value, string Sub,
     double? DeltaPct, bool HigherIsBetter,
     IReadOnlyList<double> Series,
-    double? GoalShare, string GoalText)
+    double? GoalShare = null, string GoalText = "")
 {
     public bool HasDelta => DeltaPct.HasValue;
     /// <summary>
@@ -36,7 +35,7 @@ public sealed record Kpi(
     }
 }
 
-public sealed record HourLoad(int Hour, int Inbound, int Outbound, int Missed, bool Now, bool Future)
+public sealed record HourLoad(int Hour, int Inbound, int Outbound, int Missed, bool Now = false, bool Future = false)
 {
     /// <summary>
     /// Missed calls are counted in the load, so Total is every call in that hour.
@@ -53,7 +52,7 @@ public sealed record QueueItem(
 {
     public string Icon => Kind switch
     {
-        QueueKind.Missed => "phone-x",
+        QueueKind.Missed or QueueKind.Callback => "phone-x",
         QueueKind.Task => "check-square",
         _ => "megaphone",
     };

@@ -2,17 +2,17 @@ using ObsaTia.Core.Api;
 
 namespace ObsaTia.Core.Logic;
 
-public sealed record TeamMate(string Name, string Ext, MateState State, string Detail, string Timer)
+public sealed record TeamMate(string Name, string Ext, MateState State, string Detail = "", string Timer = "")
 {
     /// <summary>Initials for the avatar.</summary>
     public string Initials => Text.Fmt.Initials(Name);
 }
 /// <summary>
-/// Each goal carries its current value and target, so progress is Cur / Target; a goal at 3 of 5
-/// sales reads 60%.
+/// Each goal carries its current value and target, so progress is Value / Target; a goal at 3 of 5
+/// sales reads 60%, and Text carries "3 / 5".
 /// </summary>
 public sealed record Motivation(int Streak, int BestStreak, int Rank, int RankOf, int SalesToFirst,
-    string Badge, IReadOnlyList<(string Label, double Cur, double Target, string Color)> Goals);
+    string Badge, IReadOnlyList<(string Name, double Value, double Target, string Text)> Goals);
 
 /// <summary>A coaching tip: an objection, a line to answer it with, and where it came from.</summary>
 public sealed record AiTip(string Objection, string Line, string By);

@@ -125,8 +125,8 @@ public static class DayBuilder
             .Select(g => (GoalLabel(g), (double)g.Value, (double)g.Target, Fmt.Int(g.Value) + " / " + Fmt.Int(g.Target))).ToList();
         var motivation = new Motivation(
             Streak: cr?.Streak?.Current ?? 0, BestStreak: cr?.Records.BestStreak ?? 0,
-            RankPos: cr?.Rank?.Position ?? 0, RankOf: cr?.Rank?.Of ?? 0,
-            GapToLead: gapToLead, Badge: badge == null ? "" : L.T("badge." + badge.Code), Goals: goals);
+            Rank: cr?.Rank?.Position ?? 0, RankOf: cr?.Rank?.Of ?? 0,
+            SalesToFirst: gapToLead, Badge: badge == null ? "" : L.T("badge." + badge.Code), Goals: goals);
 
         // AI маслаҳати
         var obj = x.Brief?.Brief?.Status == "done" ? x.Brief!.Brief!.Objections.FirstOrDefault(o => o.BestAnswer?.Text.Length > 0) : null;
@@ -194,11 +194,11 @@ public static class DayBuilder
             var meta = isCb ? Fmt.Ago(now - t.CreatedAt) : t.DueAt is { } d ? (d < todayEnd ? Fmt.Clock(d) : Fmt.ShortDate(d)) : "";
             items.Add(new QueueItem(
                 Kind: isCb ? QueueKind.Callback : QueueKind.Task,
-                Priority: priority, Name: display, Phone: ph,
-                Sub: isCb ? L.T("queue.missedOnce") : t.Title,
-                Meta: meta, MetaAccentArgb: "", GlyphArgb: "#8B7BFF", LineArgb: "",
+                Priority: priority, Title: display, Phone: ph,
+                Reason: isCb ? L.T("queue.missedOnce") : t.Title,
+                Waiting: meta, Stage: "", StageColor: "#8B7BFF", Deal: "",
                 Initials: Fmt.Initials(hasName ? t.ContactName : null, ph),
-                ActionName: hasName ? t.ContactName! : ph, ActionHasName: hasName)
+                Seed: hasName ? t.ContactName! : ph, Known: hasName)
             { TaskId = t.Id, ContactId = t.ContactId, CallId = t.CallId, Due = t.DueAt ?? t.CreatedAt });
         }
 

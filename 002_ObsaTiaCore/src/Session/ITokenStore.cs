@@ -8,7 +8,7 @@ namespace ObsaTia.Core.Session;
 /// </summary>
 public interface ITokenStore
 {
-    (string, MemberInfo, CompanyInfo)? Load();
+    (string Token, MemberInfo Member, CompanyInfo Company)? Load();
     void Save(string token, MemberInfo me, CompanyInfo company);
     void Clear();
 }

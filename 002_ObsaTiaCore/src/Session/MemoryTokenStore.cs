@@ -8,8 +8,8 @@ public sealed class MemoryTokenStore : ITokenStore
     /// The session lives only in this field and is lost when the process ends. Reads and writes are
     /// not synchronized.
     /// </summary>
-    private (string Token, MemberInfo Me, CompanyInfo Company)? _v;
-    public (string Token, MemberInfo Me, CompanyInfo Company)? Load() => _v;
+    private (string Token, MemberInfo Member, CompanyInfo Company)? _v;
+    public (string Token, MemberInfo Member, CompanyInfo Company)? Load() => _v;
     public void Save(string token, MemberInfo me, CompanyInfo company) => _v = (token, me, company);
     public void Clear() => _v = null;
 }

@@ -400,7 +400,7 @@ public sealed class Workspace : IDisposable
 
     // ---- actions -------------------------------------------------------------
 
-    public async Task SetStatusAsync(OperatorStatus status, string? reason)
+    public async Task SetStatusAsync(OperatorStatus status, string? reason = null)
     {
         var st = await _api.SetStatusAsync(status, reason).ConfigureAwait(false);
         _post(() =>

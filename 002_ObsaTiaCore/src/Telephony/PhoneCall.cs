@@ -6,17 +6,17 @@ public sealed record PhoneCall(
     bool Inbound,
     string Number,
     string Display,
-    string Phone,
+    string? Phone,
     CallState State,
     bool RemoteHold,
     bool Muted,
     DateTime StartedUtc,
     DateTime? ConnectedUtc,
-    string CallId,
-    bool Consult)
+    string? CallId = null,
+    bool Consult = false)
 {
     /// <summary>Звонок жив: входящий / исходящий / на связи (а не закончился).</summary>
-    public bool Live => State is CallState.Ringing or CallState.Outgoing or CallState.Talking;
+    public bool Live => State is CallState.Ringing or CallState.Calling or CallState.Connected;
 }
 
 /// <summary>Снимок аудиосистемы движка: устройства микрофона и динамика + активные и проблема.</summary>

@@ -204,9 +204,9 @@ public static class PhoneCheck
                     r.RegisterMs = sw.ElapsedMilliseconds;
                     registered.TrySetResult(true);
                 }
-                else if (s.Reg == PhoneReg.Error || s.Reg == PhoneReg.NoAccount)
+                else if (s.Reg == PhoneReg.Failed || s.Reg == PhoneReg.NoAccount)
                 {
-                    // Error and NoAccount end the wait at once instead of running out the whole
+                    // Failed and NoAccount end the wait at once instead of running out the whole
                     // timeout.
                     registered.TrySetResult(false);
                 }

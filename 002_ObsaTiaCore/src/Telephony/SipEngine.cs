@@ -1998,7 +1998,7 @@ internal sealed class SipEngine
         // A privacy block overrides any other problem text.
         if (!noMic && AudioEndpoints.MicrophoneBlockedByPrivacy()) problem = PhoneText.MicBlocked;
         Log.Info($"sip: audio ({reason}): capture={Describe(caps, usedCap, noMic)} playback={Describe(plays, usedPlay, noSpk)} " +
-                 $"mode={(noMic ? "speaker-only" : "normal")} reopen={reopen} open={PjNative.solterex_snd_is_active() != 0} " +
+                 $"mode={(noMic ? "speaker-only" : "normal")} reopen={reopen} open={PjNative.absgo_snd_is_active() != 0} " +
                  $"note='{plan.Note}' problem='{problem}' " +
                  $"[caps: {string.Join(", ", caps.Select(c => c.name))}] [plays: {string.Join(", ", plays.Select(p => p.name))}]");
 
@@ -2055,7 +2055,7 @@ internal sealed class SipEngine
                 if (_nullSound) { try { amgr.setNoDev(); } catch (Exception ex) { Log.Warn("sip: leaving the null sound device: " + ex.Message); } _nullSound = false; }
                 // Fallback tries always ask for a reopen, since the previous try may have left the
                 // device half open.
-                var rc = PjNative.solterex_snd_set(cap, play, mode, reopen || i > 0 ? 1 : 0);
+                var rc = PjNative.absgo_snd_set(cap, play, mode, reopen || i > 0 ? 1 : 0);
                 // Success needs both a zero status and the device really running.
                 if (rc == 0 && EnsureSoundOpen())
                 {
@@ -2092,7 +2092,7 @@ internal sealed class SipEngine
             _warmTone.startTransmit(_ep!.audDevManager().getPlaybackDevMedia());   // pulls the sound device open
             // The tone connection alone proves nothing; the native flag reports whether the device
             // really runs.
-            return PjNative.solterex_snd_is_active() != 0;
+            return PjNative.absgo_snd_is_active() != 0;
         }
         catch (Exception ex)
         {

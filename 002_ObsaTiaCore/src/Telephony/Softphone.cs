@@ -31,7 +31,7 @@ namespace ObsaTia.Core.Telephony
         event Action<PhoneSnapshot>? Changed;
         event Action<PhoneEvent>? Event;
         void Start();
-        void Apply(DesktopConfigDto config);
+        void Apply(DesktopConfigDto? config);
         void SetEnabled(bool on);
         void Answer(int lineId);
         void AnswerRinging();
@@ -46,7 +46,7 @@ namespace ObsaTia.Core.Telephony
         void StartConsult(int lineId, string target);
         void CompleteConsult(int lineId);
         void CancelConsult(int lineId);
-        void SetAudio(string microphone, string speaker, bool ringAllOutputs);
+        void SetAudio(string? microphone, string? speaker, bool ringAllOutputs);
         void RefreshAudio();
     }
 

@@ -1,4 +1,3 @@
-using ObsaTia.Core.Ui;
 
 namespace ObsaTia.Core.Telephony;
 

@@ -30,7 +30,7 @@ internal static class StallPolicy
         return n switch
         {
             RestartChecks => (n, StallAction.Restart),
-            WarnChecks => (n, StallAction.Banner),
+            WarnChecks => (n, StallAction.Warn),
             _ => (n, StallAction.None),
         };
     }
