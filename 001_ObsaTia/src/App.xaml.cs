@@ -167,6 +167,7 @@ public partial class App : Application
         catch (Exception e) { Log.Warn("tray: " + e.Message); }
         // keep the tray icon's status current
         _window.OnStatus = s => _tray?.SetStatus(s);
+        _window.OnPhone = s => _tray?.SetPhone(s.Reg == PhoneReg.Registered);
         Toasts.Init();
         Toasts.Invoked += (action, line) => dispatcher.TryEnqueue(() => _app.ToastAction(action, line));
         void ApplyStartup()
@@ -254,12 +255,12 @@ public partial class App : Application
             _window.PlaceForShots(1440, 900, 1.0);
 
             var places = new[] { "home", "queue", "history", "contacts", "results", "coach", "settings" };
-            foreach (var theme in new[] { Appearance.Dark, Appearance.Light, Appearance.HighContrast })
+            foreach (var theme in new[] { Appearance.Dark, Appearance.Light, Appearance.TwoTone })
             {
                 Theme.Set(theme);
                 foreach (var p in places)
                 {
-                    // Dark covers all seven screens; Light and HighContrast only home and history,
+                    // Dark covers all seven screens; Light and TwoTone only home and history,
                     // giving 7 + 2 + 2 = 11 shots.
                     if (theme != Appearance.Dark && p is not ("home" or "history")) continue;
                     _app.Navigate(p);

@@ -17,12 +17,12 @@ internal static class Shots
     // The small size is only rendered for these screens, to keep the run bounded.
     private static readonly string[] Small = { "home", "incoming-known", "call" };
     private static readonly Appearance[] Themes3 =
-        { Appearance.Dark, Appearance.Light, Appearance.HighContrast };
+        { Appearance.Dark, Appearance.Light, Appearance.TwoTone };
 
     private static string ThemeName(Appearance a) => a switch
     {
         Appearance.Light => "yorug",
-        Appearance.HighContrast => "ikkirang",
+        Appearance.TwoTone => "ikkirang",
         _ => "qorongi",
     };
 
@@ -33,7 +33,7 @@ internal static class Shots
         // cannot be deleted are skipped.
         foreach (var f in Directory.GetFiles(dir, "*.png"))
             try { File.Delete(f); } catch { }
-        var log = new List<string> { $"{Brand.Name} screenshots, lang={L.Lang}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}" };
+        var log = new List<string> { $"{Product.Title} screenshots, lang={L.Lang}, {DateTime.Now:yyyy-MM-dd HH:mm:ss}" };
         try
         {
             // Place the window first and let it stay put for a while before the first capture.

@@ -39,7 +39,7 @@ internal sealed class CockpitApp : IDisposable
     private LiveCall? _call, _wrap;
     private IncomingCard? _ringCard;
     private int _ringLine = -1;
-    // The operator's status before wrap-up auto-set Busy — restored when the wrap closes.
+    // The operator's status before wrap-up auto-set its break — restored when the wrap closes.
     private OperatorStatus? _beforeWrap;
     // Where a history link (notification / coach moment) asked to land.
     private string? _openCall;
@@ -239,12 +239,12 @@ internal sealed class CockpitApp : IDisposable
         var view = new SettingsView();
         view.LanguageChanged += Render;     // Settings is the language screen — the chrome speaks it too
         SettingsSections.Add(view, _ws, new SettingsSections.Hooks(
-            refreshPhone: () => _ = _ws.LoadPhoneAsync(),
-            applyDevices: () => _phone.SetAudio(App.Settings.Microphone, App.Settings.Speaker, App.Settings.RingAllOutputs),
-            applyHotkeys: () => _win.ApplyHotkeys(),
-            applyStartup: () => _win.ApplyStartup(),
-            checkUpdate: CheckUpdateAsync,
-            signOut: () => _ = _ws.SignOutAsync()));
+            Reconnect: () => _ = _ws.LoadPhoneAsync(),
+            ApplyAudio: () => _phone.SetAudio(App.Settings.Microphone, App.Settings.Speaker, App.Settings.RingAllOutputs),
+            ApplyHotkeys: () => _win.ApplyHotkeys(),
+            ApplyStartup: () => _win.ApplyStartup(),
+            CheckUpdate: CheckUpdateAsync,
+            SignOut: () => _ = _ws.SignOutAsync()));
         return view;
     }
 
@@ -365,14 +365,14 @@ internal sealed class CockpitApp : IDisposable
                 if (_call == null || _call.LineId != e.Call.LineId) BeginCall(e.Call);  // else keep the live pane
                 _win.BringToFront();
                 break;
-            case PhoneEventKind.CallEnded when e.Call != null:
+            case PhoneEventKind.Ended when e.Call != null:
                 // The ring ended before anyone answered, so its card and toast are removed here as
                 // well as by the next snapshot.
                 if (e.Call.LineId == _ringLine) StopRing();   // ringing → Missed
                 // ONLY the call's own end — a consult line ending must not end the customer's call
                 if (_call != null && e.Call.LineId == _call.LineId && !e.Call.Consult) EndCall(e.Call);
                 break;
-            case PhoneEventKind.TransferSucceeded: _win.Notice(L.T("transfer.done")); break;
+            case PhoneEventKind.TransferDone: _win.Notice(L.T("transfer.done")); break;
             case PhoneEventKind.TransferFailed:
                 _win.Notice(L.T("transfer.failed") + (e.Message.Length > 0 ? ": " + e.Message : "")); break;
             case PhoneEventKind.Error: Log.Warn("phone: " + e.Message); break;
@@ -469,12 +469,12 @@ internal sealed class CockpitApp : IDisposable
         if (talked)
         {
             _wrap = call;
-            // Wrap-up auto-sets Busy so auto-routing never lands the next call on a half-filled form;
+            // Wrap-up auto-sets a wrap-up break so auto-routing never lands the next call on a half-filled form;
             // the operator's own status comes back when they close it.
             if (_ws.StatusKind == OperatorStatus.Available)
             {
                 _beforeWrap = OperatorStatus.Available;
-                _ = SetStatusAsync(OperatorStatus.Busy, "wrapup");
+                _ = SetStatusAsync(OperatorStatus.Break, StatusText.WrapUpReason);
             }
             // Without a call id the wrap-up cannot be tied to a call record, so the lookup starts
             // now, while the form is being filled.
@@ -519,9 +519,9 @@ internal sealed class CockpitApp : IDisposable
     private void EndWrapUp()
     {
         _wrap = null;
-        // Available comes back only when wrap-up itself set Busy with reason "wrapup" and the
+        // Available comes back only when wrap-up itself set the break with reason "wrapup" and the
         // operator has not picked another status since.
-        if (_beforeWrap == OperatorStatus.Available && _ws.StatusKind == OperatorStatus.Busy && _ws.Status.Reason == "wrapup")
+        if (_beforeWrap == OperatorStatus.Available && _ws.StatusKind == OperatorStatus.Break && _ws.Status.Reason == StatusText.WrapUpReason)
             _ = SetStatusAsync(OperatorStatus.Available, null);
         _beforeWrap = null;
         RenderPhone();
@@ -732,7 +732,7 @@ internal sealed class CockpitApp : IDisposable
         switch (st)
         {
             case UpdateState.UpToDate: return L.T("update.latest", ("v", AppInfo.Version));
-            case UpdateState.OffersRollback: return L.T("update.none");
+            case UpdateState.NoRelease: return L.T("update.none");
             case UpdateState.Failed: return L.T("update.failed");
         }
         var m = _updater.Latest!;

@@ -14,7 +14,7 @@ public sealed class DesignPhone : IPhone
     /// This reports a registered state so design-time views render as if the phone were connected.
     /// </summary>
     public PhoneSnapshot Snapshot { get; } =
-        PhoneSnapshot.Initial with { Reg = PhoneReg.Ok };
+        PhoneSnapshot.Initial with { Reg = PhoneReg.Registered };
 
     /// <summary>
     /// Empty accessors drop every handler, so subscribers never receive a snapshot or an event.

@@ -93,7 +93,7 @@ public sealed class LiveCall : Bindable
     public string StateText => State switch
     {
         CallState.Ringing => L.T("call.ringing"),
-        CallState.Setup => L.T("call.calling"),
+        CallState.Calling => L.T("call.calling"),
         CallState.Connecting => L.T("call.connecting"),
         CallState.Held => L.T("call.onHold"),
         _ => RemoteHold ? L.T("call.remoteHold") : L.T("call.live"),

@@ -117,21 +117,21 @@ public sealed class MateVm
     public string Ext      => M.Ext;
 
     // The line under the name tells the current state plainly: who is free, who is on a call, who is
-    // wrapping up, who is away.
+    // on a break, who is away.
     public string State => M.State switch
     {
-        MateState.OnCall => M.Detail,
-        MateState.Wrap   => MateState.Wrap.Label() + " · " + M.Detail,
+        MateState.Busy   => M.Detail,
+        MateState.Break  => MateState.Break.Label() + " · " + M.Detail,
         _                => M.State.Label(),
     };
     public string Timer      => M.Timer;
-    public Style? DotStyle   => Styles.Get(M.State switch { MateState.Free => "Dot.Live", MateState.OnCall => "Dot.Violet", MateState.Wrap => "Dot.Warm", _ => "Dot.Off" });
-    public Style? TimerStyle => Styles.Get(M.State switch { MateState.OnCall => "N.Violet", MateState.Wrap => "N.Warm", _ => "N.Lo" });
+    public Style? DotStyle   => Styles.Get(M.State switch { MateState.Free => "Dot.Live", MateState.Busy => "Dot.Violet", MateState.Break => "Dot.Warm", _ => "Dot.Off" });
+    public Style? TimerStyle => Styles.Get(M.State switch { MateState.Busy => "N.Violet", MateState.Break => "N.Warm", _ => "N.Lo" });
     public Style? StateStyle => Styles.Get(M.State == MateState.Free ? "X.Good" : "X.Lo");
     /// <summary>
-    /// Away mates are dimmed to half opacity; every other state stays fully opaque.
+    /// Offline mates are dimmed to half opacity; every other state stays fully opaque.
     /// </summary>
-    public double Opacity    => M.State == MateState.Away ? 0.5 : 1;
+    public double Opacity    => M.State == MateState.Offline ? 0.5 : 1;
 }
 
 public sealed class StepVm

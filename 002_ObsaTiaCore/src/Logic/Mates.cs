@@ -21,7 +21,7 @@ public static class Mates
     }
 
     /// The label the board shows for a mate's state.
-    public static string Label(MateState s) => s switch
+    public static string Label(this MateState s) => s switch
     {
         MateState.Free => "mate.free",
         MateState.Busy => "mate.busy",

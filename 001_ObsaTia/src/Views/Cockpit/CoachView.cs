@@ -104,7 +104,7 @@ public sealed class CoachView : UserControl
 
         if (brief.Strengths.Count > 0)
         {
-            col.Children.Add(new TextBlock { Text = L.T(""), Style = S("X.Section") });
+            col.Children.Add(new TextBlock { Text = L.T("coach.strengths"), Style = S("X.Section") });
             foreach (var s in brief.Strengths)
                 col.Children.Add(Line("check-circle-fill", "Icon.Good", s.Title, s.Detail));
         }

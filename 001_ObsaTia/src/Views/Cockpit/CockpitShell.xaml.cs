@@ -100,18 +100,18 @@ public sealed partial class CockpitShell : UserControl
         BellCount.Text = n > 99 ? "99+" : n.ToString();
     }
 
-    /// <summary>Paints the topbar status. An Active pulse means they're reachable; anything else is a stop light.</summary>
+    /// <summary>Paints the topbar status. An Available pulse means they're reachable; anything else is a stop light.</summary>
     public void SetStatus(OperatorStatus status, string? reason, DateTimeOffset shiftStart)
     {
         // The start is stored so later timer ticks count from this shift start and not the one
         // given at construction.
         _shiftStart = shiftStart;
         StatusText.Text = StatusText2(status, reason);
-        bool live = status == OperatorStatus.Active;
+        bool live = status == OperatorStatus.Available;
         StatusPulse.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
         StatusDot.Visibility = live ? Visibility.Collapsed : Visibility.Visible;
-        // Only OnBreak gets the warm dot. Every other status that isn't Active gets the off dot.
-        StatusDot.Style = S(status == OperatorStatus.OnBreak ? "Dot.Warm" : "Dot.Off");
+        // Only Break gets the warm dot. Every other status that isn't Available gets the off dot.
+        StatusDot.Style = S(status == OperatorStatus.Break ? "Dot.Warm" : "Dot.Off");
         // The clock is painted right away, so the text does not show the old value until the next
         // tick, which can take up to a second.
         ShiftText.Text = Fmt.Clock3((Clock.UtcNow() - _shiftStart).TotalSeconds);
@@ -122,16 +122,16 @@ public sealed partial class CockpitShell : UserControl
     private MenuFlyout StatusMenu()
     {
         var menu = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedRight };
-        var active = new MenuFlyoutItem { Text = StatusLabel.Label(OperatorStatus.Active, null) + " — " + StatusLabel.Hint(OperatorStatus.Active) };
-        active.Click += (_, _) => StatusPicked?.Invoke(OperatorStatus.Active, null);
+        var active = new MenuFlyoutItem { Text = StatusLabel.Label(OperatorStatus.Available, null) + " — " + StatusLabel.Hint(OperatorStatus.Available) };
+        active.Click += (_, _) => StatusPicked?.Invoke(OperatorStatus.Available, null);
         menu.Items.Add(active);
-        var br = new MenuFlyoutSubItem { Text = StatusLabel.Label(OperatorStatus.OnBreak, null) };
+        var br = new MenuFlyoutSubItem { Text = StatusLabel.Label(OperatorStatus.Break, null) };
         foreach (string reason in StatusLabel.Reasons)
         {
             // The reason code is captured per item, so each break entry reports its own reason.
             string code = reason;
             var item = new MenuFlyoutItem { Text = StatusLabel.Reason(code) };
-            item.Click += (_, _) => StatusPicked?.Invoke(OperatorStatus.OnBreak, code);
+            item.Click += (_, _) => StatusPicked?.Invoke(OperatorStatus.Break, code);
             br.Items.Add(item);
         }
         menu.Items.Add(br);
@@ -303,11 +303,11 @@ public sealed partial class CockpitShell : UserControl
         menu.Items.Add(new MenuFlyoutItem { Text = vm.MeName + " · " + vm.MeLine, IsEnabled = false });
         menu.Items.Add(new MenuFlyoutSeparator());
         var theme = new MenuFlyoutSubItem { Text = L.T("theme.title") };
-        foreach (Appearance a in new[] { Appearance.System, Appearance.Light, Appearance.Dark, Appearance.Small })
+        foreach (Appearance a in new[] { Appearance.Auto, Appearance.Light, Appearance.Dark, Appearance.TwoTone })
         {
             // The radio items share the "theme" group, so checking one unchecks the others.
             var item = new RadioMenuFlyoutItem { Text = Themes.Name(a), GroupName = "theme", IsChecked = App.Theme.Choice == a };
-            if (a == Appearance.Small)
+            if (a == Appearance.TwoTone)
                 item.KeyboardAcceleratorTextOverride = "Ctrl+Shift+L";
             item.Click += (_, _) => App.Theme.Set(a);
             theme.Items.Add(item);
@@ -325,29 +325,30 @@ public sealed partial class CockpitShell : UserControl
 
     // ——— Persistent surfaces ————————————
 
-    public void ShowHome(DayVm vm) { SetStatus(OperatorStatus.Active, null, vm.Day.ShiftStart); Chrome(vm, "home", false); Toast.Content = null; Work.Content = new CockpitToday(vm); PhonePane.Content = new PhoneIdle(vm); }
+    public void ShowHome(DayVm vm) { SetStatus(OperatorStatus.Available, null, vm.Day.ShiftStart); Chrome(vm, "home", false); Toast.Content = null; Work.Content = new CockpitToday(vm); PhonePane.Content = new PhoneIdle(vm); }
 
     public void ShowIncoming(DayVm home, CallerVm caller)
     {
         // Home is rebuilt first because ShowHome clears the toast. The card is set afterwards so
         // it survives.
         ShowHome(home);
-        Toast.Content = new IncomingCard(caller, L.T("line.sales"));
+        var hk = App.Settings.Hotkeys;
+        Toast.Content = new IncomingCard(caller, L.T("line.sales"), Services.Hotkeys.Label(hk.Answer), Services.Hotkeys.Label(hk.Hangup));
     }
 
     public void ShowCall(DayVm vm, string notes)
     {
-        // Opening a call always forces the Active status, whatever status was shown before.
-        SetStatus(OperatorStatus.Active, null, vm.Day.ShiftStart);
+        // Opening a call always forces the Available status, whatever status was shown before.
+        SetStatus(OperatorStatus.Available, null, vm.Day.ShiftStart);
         Chrome(vm, "call", true);
         Toast.Content = null;
-        Work.Content = new Customer360(vm);
+        Work.Content = new Customer360(vm, true, true);
         var digits = new DesignPhone();
         var t = DateTime.UtcNow;
         var tick = new LiveCall(new PhoneCall(1, true, "998901234567", vm.Caller.Title, "998901234567",
                                               CallState.Connected, false, false, t.AddSeconds(-262), t.AddSeconds(-252)), vm.Caller) { Notes = notes };
         tick.Tick(t);
-        PhonePane.Content = new PhoneLive(vm, tick, digits, showCard: true);
+        PhonePane.Content = new PhoneLive(vm, tick, digits, recording: true);
     }
 
     public void ShowSettings(DayVm vm)

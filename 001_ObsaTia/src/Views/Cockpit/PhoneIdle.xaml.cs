@@ -142,7 +142,7 @@ public sealed partial class PhoneIdle
             PhoneReg.Off                                         => L.T("phone.off"),
             PhoneReg.Disabled                                    => L.T("phone.disabled"),
             PhoneReg.NoAccount                                   => L.T("phone.noAccount"),
-            PhoneReg.Unsupported                                 => L.T("phone.engine"),
+            PhoneReg.EngineError                                 => L.T("phone.engine"),
             _                                                    => L.T("phone.failed"),
         };
         // The phone's own account message, when there is one, sits in the tooltip.

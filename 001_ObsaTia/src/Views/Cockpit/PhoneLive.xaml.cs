@@ -66,7 +66,7 @@ public sealed partial class PhoneLive : UserControl
         // Each colleague entry's OnPick is overwritten so that picking someone in the embedded
         // team list opens this call's transfer menu; the team view must be built after this loop.
         foreach (var m in vm.Team) m.OnPick = Pick;
-        TeamHost.Content = new Team(vm, embedded: true);
+        TeamHost.Content = new Team(vm, transferHint: true);
 
         // Every property change re-renders the whole panel, so Render must stay cheap and must not
         // change call properties itself.
@@ -95,9 +95,9 @@ public sealed partial class PhoneLive : UserControl
             // Falls back to the number when the consulted party has no display name, and adds a
             // calling suffix until the consult leg is confirmed.
             ConsultText.Text = L.T("transfer.consulting", ("who", k.Display.Length > 0 ? k.Display : k.Number))
-                + (k.State == CallState.Confirmed ? "" : " · " + L.T("call.calling"));
+                + (k.State == CallState.Connected ? "" : " · " + L.T("call.calling"));
             // Joining is allowed only once the consult leg is confirmed.
-            JoinButton.IsEnabled = k.State == CallState.Confirmed;
+            JoinButton.IsEnabled = k.State == CallState.Connected;
         }
         else ConsultCard.Visibility = Visibility.Collapsed;
     }
