@@ -86,7 +86,7 @@ static class PracticeApi
             lock (s.Gate)
             {
                 if (Mine(s, ctx).FirstOrDefault(p => p.Id == id) is not { } p) return NoSession();
-                if (p.Status == "open") Score(p);
+                if (p.Status == "open") Score(p, s.Conversations.GetValueOrDefault(req.ConversationId ?? "") is { } c && c.SessionId == id ? c : null);
                 return Store.Ok(p);
             }
         });
@@ -100,9 +100,30 @@ static class PracticeApi
 
     static IResult NoSession() => Store.Fail(404, "not_found_practice", "practice session not found");
 
-    static void Score(PracticeSessionDto p)
+    /// <summary>
+    /// The stand-in's plain scoring: half for answering the customer's lines, half for turns of a
+    /// natural length (2 to 20 seconds).
+    /// </summary>
+    static void Score(PracticeSessionDto p, PracticeConversation? c)
     {
-        p.Status = "failed";
-        p.Error = "no conversation";
+        if (c is null)
+        {
+            (p.Status, p.Error) = ("failed", "no conversation");
+            return;
+        }
+        var turns = c.OperatorTurns;
+        var answers = Math.Min(10, 10 * turns.Count / Math.Max(1, c.CustomerLines));
+        var paced = turns.Count == 0 ? 0 : 10 * turns.Count(t => t is >= 2 and <= 20) / turns.Count;
+        p.Status = "done";
+        p.Seconds = (int)c.Seconds;
+        p.Score = (answers + paced) * 5;
+        p.Transcript = c.Transcript.ToList();
+        p.Criteria = [new() { Name = "Answers", Score = answers, Note = $"{turns.Count} of {c.CustomerLines} lines" },
+                      new() { Name = "Pace", Score = paced, Note = "turns of 2 to 20 seconds" }];
+        p.Feedback = new PracticeFeedback
+        {
+            Summary = $"{turns.Count} answers to {c.CustomerLines} customer lines in {p.Seconds} s.",
+            Tip = answers < 10 ? "Answer every line of the customer before moving on." : "Close with a clear next step.",
+        };
     }
 }

@@ -50,6 +50,7 @@ namespace ObsaTia.Stubs.OperatorApi
             CrmApi.Map(app, store);
             CoachApi.Map(app, store);
             Updates.Map(app);
+            AgentSocket.Map(app, store);
             return app;
         }
     }

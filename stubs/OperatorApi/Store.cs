@@ -25,6 +25,7 @@ sealed class Store
     public readonly List<StoredEvent> Events = new();
     public readonly Dictionary<string, CoachBrief> Briefs = new();
     public readonly List<(string UserId, string Token, PracticeSessionDto Session)> Practice = new();
+    public readonly Dictionary<string, PracticeConversation> Conversations = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private int _seq = 1000;
 
