@@ -189,7 +189,7 @@ public partial class App : Application
         SingleInstance.StartServer(args => dispatcher.TryEnqueue(() => OnForwarded(args)), cts.Token);
 
         // updates are checked on the first minute, then every 6 hours
-        var updater = new Updater();
+        var updater = new Updater(manifestUrl: AppPaths.ApiBase.TrimEnd('/') + "/download/operator/latest.json");
         _updates = dispatcher.CreateTimer();
         _updates.Interval = TimeSpan.FromHours(6);
         _updates.Tick += (_, _) => _ = _app.BackgroundUpdateAsync();
