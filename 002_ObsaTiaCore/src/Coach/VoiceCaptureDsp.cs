@@ -163,7 +163,7 @@ internal sealed class VoiceCaptureDsp : IDisposable
     // ---- Interfaces & structures (mediaobj.h / propsys.h) ----
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PropVariant
+    internal struct PropVariant
     {
         /// <summary>
         /// This is an 8-byte header followed by two pointer-sized fields. That gives the
@@ -183,7 +183,7 @@ internal sealed class VoiceCaptureDsp : IDisposable
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PropertyKey { public Guid fmtid; public int pid; }
+    internal struct PropertyKey { public Guid fmtid; public int pid; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct DmoMediaType
@@ -231,7 +231,7 @@ internal sealed class VoiceCaptureDsp : IDisposable
     }
 
     [ComImport, Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IPropertyStore
+    internal interface IPropertyStore
     {
         [PreserveSig] int GetCount(out int count);
         [PreserveSig] int GetAt(int index, out PropertyKey key);

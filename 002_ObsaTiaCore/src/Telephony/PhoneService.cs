@@ -47,7 +47,7 @@ public sealed class PhoneService : IPhone, IDisposable
 {
     private readonly PhoneServiceOptions _o;
     private readonly SipEngine _engine;
-    private readonly Ringer _ringer;
+    private readonly Ringer? _ringer;
     private EngineWatchdog? _watchdog;
     private AudioWatcher? _audioWatcher;
     private NetworkWatcher? _networkWatcher;

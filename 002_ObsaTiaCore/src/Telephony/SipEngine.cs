@@ -1343,7 +1343,7 @@ internal sealed class SipEngine
         }
     }
 
-    internal void OnIncomingCall(SipAccount acc, int callId, string invite)
+    internal void OnIncomingCall(SipAccount acc, int callId, string? invite)
     {
         // Line ids only grow, so a new call never reuses an old line's id.
         var d = new LineData { LineId = _nextLineId++, CallId = callId, Dir = CallDir.In, State = LineState.Ringing };

@@ -30,13 +30,13 @@ internal sealed record LineInfo(
     CallDir Dir,
     string Number,
     string Display,
-    string Phone,
+    string? Phone,
     LineState State,
     bool RemoteHold,
     bool Muted,
     DateTime StartedUtc,
     DateTime? ConnectedUtc,
-    string CallHeader,
+    string? CallHeader,
     bool Consult,
     string? Reason);
 
