@@ -173,6 +173,9 @@ public static class PhoneCheck
         // Zero means no outbound call has been matched yet.
         var lineId = 0;
         var lastReg = PhoneReg.Starting;           // the service always starts registration in Starting
+        // The engine shows NoAccount from its start until the config is applied; only a NoAccount
+        // after an account was tried is an outcome.
+        var tried = false;
         CallState? lastState = null;
 
         void Step(string step, string detail)
@@ -204,12 +207,13 @@ public static class PhoneCheck
                     r.RegisterMs = sw.ElapsedMilliseconds;
                     registered.TrySetResult(true);
                 }
-                else if (s.Reg == PhoneReg.Failed || s.Reg == PhoneReg.NoAccount)
+                else if (s.Reg == PhoneReg.Failed || (s.Reg == PhoneReg.NoAccount && tried))
                 {
                     // Failed and NoAccount end the wait at once instead of running out the whole
                     // timeout.
                     registered.TrySetResult(false);
                 }
+                tried |= s.Reg == PhoneReg.Registering;
 
                 // Until the call is identified, the first outbound call is taken as ours; after
                 // that it is tracked by its line only.

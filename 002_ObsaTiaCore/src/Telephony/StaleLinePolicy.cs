@@ -21,7 +21,7 @@ internal static class StaleLinePolicy
     {
         // Only outgoing ringing has a ceiling: an outgoing call at 121 s of ringing is ended,
         // while incoming ringing is never closed here.
-        if (state == LineState.Ringing && dir == CallDir.Out)
+        if (state == LineState.Calling && dir == CallDir.Out)
             return (now - startedUtc).TotalSeconds > MaxRingSec ? StaleAction.EndRing : StaleAction.None;
         // A held call is exempt because no audio is expected during hold; the 60 s window counts
         // from the last received-media change, not from call start.
