@@ -271,7 +271,7 @@ public sealed class PhoneTests : IDisposable
             await answering;
 
             Assert.True(r.Ok, r.Error);
-            Assert.Equal(("Registered", true, "call-check", "200 Normal call clearing"), (r.Reg, r.Connected, r.CallId, r.EndReason));
+            Assert.Equal(("Registered", "+998 90 123 45 67", true, "call-check", "200 Normal call clearing"), (r.Reg, r.Dialed, r.Connected, r.CallId, r.EndReason));
             Assert.Equal(["start", "reg", "dial", "call", "answered", "hangup", "ended", "stopped"], r.Steps.Select(s => s.Step).Distinct());
             Assert.Equal(r.Steps.Count + 1, lines.Count);
             Assert.StartsWith("{\"step\":\"result\",\"ok\":true,", lines[^1]);
