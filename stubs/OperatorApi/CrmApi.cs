@@ -29,7 +29,7 @@ static class CrmApi
                 return Store.Ok(s.Demo.Calls
                     .Where(c => operatorId == null || c.OperatorId == operatorId)
                     .Where(c => (start == null || c.StartedAt >= start) && (end == null || c.StartedAt < end))
-                    .Where(c => status switch { "missed" => c.AnsweredAt == null, "answered" => c.AnsweredAt != null, _ => true })
+                    .Where(c => status switch { "missed" => c.Missed, "answered" => c.AnsweredAt != null, _ => true })
                     .Where(c => contactId == null || c.ContactId == contactId)
                     .Where(c => string.IsNullOrWhiteSpace(q) || Has(c.ContactName, q) || Phone.DigitsMatch(c.OtherNumber, q))
                     .OrderByDescending(c => c.StartedAt).Skip(offset ?? 0).Take(limit ?? 50).ToList());

@@ -39,7 +39,7 @@ sealed class Store
         foreach (var (contactId, acts) in Demo.Activity)
             foreach (var a in acts)
             {
-                if (a.Call is { } c) { c.ContactId = contactId; Demo.Calls.Add(c); }
+                if (a.Call is { } c) { c.ContactId = contactId; c.ContactName = Demo.Contacts.First(x => x.Id == contactId).Name; Demo.Calls.Add(c); }
                 if (a.Note is { } n) { n.ContactId = contactId; Notes.Add(n); }
             }
         foreach (var t in Demo.Tasks.Where(t => t.Kind == "callback"))

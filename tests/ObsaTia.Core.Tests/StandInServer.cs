@@ -28,12 +28,12 @@ sealed class StandInServer : IAsyncDisposable
     public OperatorApi Api(string? token = null) => new(new ApiClient(Url, AppInfo.UserAgent) { Token = token });
 
     /// <summary>A workspace as the app builds it; its posts run one at a time, like a UI thread.</summary>
-    public Workspace Workspace(ITokenStore? tokens = null) =>
-        new(Api(), tokens ?? new MemoryTokenStore(), Phone, new AppSettings { Transient = true }, a => { lock (_post) a(); });
+    public Workspace Workspace(ITokenStore? tokens = null, Action<Action>? post = null) =>
+        new(Api(), tokens ?? new MemoryTokenStore(), Phone, new AppSettings { Transient = true }, a => (post ?? (b => b()))(() => { lock (_post) a(); }));
 
-    public async Task<Workspace> SignedInAsync(ITokenStore? tokens = null)
+    public async Task<Workspace> SignedInAsync(ITokenStore? tokens = null, Action<Action>? post = null)
     {
-        var ws = Workspace(tokens);
+        var ws = Workspace(tokens, post);
         await ws.SignInAsync("demo.operator", "operator-pass-1", tokens != null);
         return ws;
     }

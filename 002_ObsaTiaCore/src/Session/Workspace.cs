@@ -262,6 +262,9 @@ public sealed class Workspace : IDisposable
             var brief = Try(() => _api.BriefAsync(ct), "brief");
             var unread = Try(() => _api.UnreadAsync(ct), "unread");
             await Task.WhenAll(team, calls, tasks, camps, coach, board, brief, unread).ConfigureAwait(false);
+            // Seeded here rather than in the post, so the event loop's first poll, which starts
+            // right after the first refresh, already skips the history.
+            if (_lastEvent == 0 && coach.Result is not null) _lastEvent = coach.Result.LastEventId;
 
             _post(() =>
             {
@@ -270,11 +273,7 @@ public sealed class Workspace : IDisposable
                 // Completed tasks are filtered out here, so Tasks only ever holds open ones.
                 if (tasks.Result is not null) Tasks = tasks.Result.Where(t => !t.DoneAt.HasValue).ToList();
                 if (camps.Result is not null) Campaigns = camps.Result.Items;
-                if (coach.Result is not null)
-                {
-                    Coach = coach.Result;
-                    if (_lastEvent == 0) _lastEvent = coach.Result.LastEventId;
-                }
+                if (coach.Result is not null) Coach = coach.Result;
                 if (board.Result is not null) Leaderboard = board.Result;
                 if (brief.Result is not null) Brief = brief.Result;
                 if (unread.Result is not null) SetUnread(unread.Result.Unread);
