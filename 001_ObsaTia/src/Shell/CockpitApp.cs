@@ -357,7 +357,7 @@ internal sealed class CockpitApp : IDisposable
     {
         switch (e.Kind)
         {
-            case PhoneEventKind.Answered when e.Call != null:
+            case PhoneEventKind.Answered when e.Call is { Consult: false }:
                 // The inbound call is on: the ring card goes, the live pane comes.
                 StopRing();                      // an abandoned ring must not survive the new line
                 // An outbound call already began from a snapshot on the same line; starting it

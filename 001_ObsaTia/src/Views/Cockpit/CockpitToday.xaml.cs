@@ -38,7 +38,7 @@ public sealed partial class CockpitToday : UserControl
         // to the full queue.
         QueueList.ItemsSource = filter switch
         {
-            "missed"   => vm.Queue.Where(q => q.Q.Kind == QueueKind.Missed).ToList(),
+            "missed"   => vm.Queue.Where(q => q.Q.Kind is QueueKind.Missed or QueueKind.Callback).ToList(),
             "tasks"    => vm.Queue.Where(q => q.Q.Kind == QueueKind.Task).ToList(),
             "campaign" => vm.Queue.Where(q => q.Q.Kind == QueueKind.Campaign).ToList(),
             _          => vm.Queue,

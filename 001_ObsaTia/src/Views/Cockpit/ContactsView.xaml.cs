@@ -41,8 +41,9 @@ public sealed partial class ContactsView : UserControl
         // The returned task is discarded. SearchAsync catches its own failures, so nothing escapes
         // to the handler.
         Search.TextChanged += (_, _) => SearchAsync(Search.Text);
-        // An empty query on load fills the list before the operator types anything.
-        Loaded += (_, _) => { Search.Focus(FocusState.Programmatic); SearchAsync(""); };
+        // On load the list fills for the box's text, empty unless a query was handed in, before
+        // the operator types anything.
+        Loaded += (_, _) => { Search.Focus(FocusState.Programmatic); SearchAsync(Search.Text); };
     }
 
     /// <summary>Replace the search text; the list follows it.</summary>
