@@ -8,6 +8,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using ObsaTia.Core.Api;
+using ObsaTia.Core.Coach;
 
 namespace ObsaTia.Stubs.OperatorApi;
 
@@ -182,9 +183,8 @@ static class AgentSocket
     /// <summary>A chunk of PCM16 whose level is above a quiet room.</summary>
     static bool Loud(byte[] pcm)
     {
-        double sum = 0;
-        for (var i = 0; i + 1 < pcm.Length; i += 2) sum += Math.Pow((short)(pcm[i] | pcm[i + 1] << 8) / 32768.0, 2);
-        return pcm.Length > 1 && Math.Sqrt(sum / (pcm.Length / 2)) > 0.02;
+        var (energy, samples) = PracticePcm.Energy(pcm);
+        return samples > 0 && Math.Sqrt(energy / samples) > 0.02;
     }
 
     /// <summary>A voice-like hum as long as the line takes to say: PCM16, 16 kHz.</summary>

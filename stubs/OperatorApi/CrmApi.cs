@@ -188,7 +188,7 @@ static class CrmApi
     static bool SamePhone(string phone, string q)
     {
         var (p, d) = (Phone.DigitsOf(phone), Phone.DigitsOf(q));
-        return d.Length >= 3 && (p.Contains(d) || p.Length >= 9 && d.EndsWith(p[^9..]));
+        return Phone.DigitsMatch(phone, q) || (p.Length >= 9 && d.Length >= 3 && d.EndsWith(p[^9..]));
     }
 
     static IResult NoContact() => Store.Fail(404, "not_found_contact", "contact not found");

@@ -6,7 +6,6 @@
 // and SipPort (5061) for desktop-config; ReleaseVersion (default: the core's own version, empty =
 // nothing published); PracticeMaxSeconds (300); OldServer=true answers 404 on
 // /api/operator/status and /api/calls/{id}/wrapup, as a server from before them.
-using ObsaTia.Core.Api;
 using ObsaTia.Stubs.OperatorApi;
 
 StandIn.Build(args).Run();
@@ -19,12 +18,6 @@ namespace ObsaTia.Stubs.OperatorApi
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
-            builder.Services.ConfigureHttpJsonOptions(o =>
-            {
-                o.SerializerOptions.PropertyNamingPolicy = ApiClient.Json.PropertyNamingPolicy;
-                o.SerializerOptions.PropertyNameCaseInsensitive = ApiClient.Json.PropertyNameCaseInsensitive;
-                o.SerializerOptions.NumberHandling = ApiClient.Json.NumberHandling;
-            });
             var app = builder.Build();
             var store = new Store();
 

@@ -14,7 +14,7 @@ static class SessionApi
         {
             lock (s.Gate)
             {
-                if (!s.Logins.TryGetValue(req.Login.Trim(), out var login) || login.Password != req.Password)
+                if (!s.Logins.TryGetValue(req.Login, out var login) || login.Password != req.Password)
                     return Store.Fail(401, "wrong_credentials", "wrong login or password");
                 return Store.Ok(new SessionResponse { Token = s.Issue(login.Member), Member = login.Member, Company = s.Demo.Company });
             }

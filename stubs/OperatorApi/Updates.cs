@@ -28,7 +28,7 @@ static class Updates
             Release() is { Length: > 0 } v && name == FileName(v) ? Results.File(Installer(v), "application/octet-stream") : Results.NotFound());
     }
 
-    static string FileName(string version) => "TalbeRix-Operator-Setup-" + version + ".exe";
+    static string FileName(string version) => "setup-" + version + ".exe";
 
     static byte[] Installer(string version) =>
         Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("ObsaTia stand-in installer " + version + "\n", 2000)));

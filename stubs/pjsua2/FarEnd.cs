@@ -6,7 +6,7 @@ namespace pjsua2;
 public static class FarEnd
 {
     /// <summary>The header that carries the far end's id of a call (the desktop config's callHeader).</summary>
-    public static string CallHeader { get; set; } = "X-TalbeRix-Call";
+    public const string CallHeader = "X-TalbeRix-Call";
 
     /// <summary>Whether an account is registered as <paramref name="user"/>.</summary>
     public static bool Registered(string user)

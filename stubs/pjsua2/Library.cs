@@ -95,7 +95,7 @@ internal static class Library
         var farUri = c.FarUri;
         var from = c.FromOperator ? c.Account.IdUri : farUri;
         var to = c.FromOperator ? farUri : $"<sip:{c.Account.User}@{c.Host}>";
-        var header = c.Header is null ? "" : $"{c.HeaderName}: {c.Header}\r\n";
+        var header = c.Header is null ? "" : $"{FarEnd.CallHeader}: {c.Header}\r\n";
         return $"{firstLine}\r\nFrom: {from};tag=f{c.Id}\r\nTo: {to}\r\nCall-ID: {c.SipCallId}\r\nCSeq: {cseq}\r\n{header}Content-Length: 0\r\n\r\n";
     }
 
@@ -198,9 +198,8 @@ internal sealed class CallRecord
     public string Display = "";
     public required string Host;
     public string SipCallId = Guid.NewGuid().ToString("N");
-    /// <summary>The far end's id for the call, sent in the call header <see cref="HeaderName"/>.</summary>
+    /// <summary>The far end's id for the call, sent in the call header <see cref="FarEnd.CallHeader"/>.</summary>
     public string? Header;
-    public string HeaderName = FarEnd.CallHeader;
     public Call? Wrapper;
 
     // The operator's side.

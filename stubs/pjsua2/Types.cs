@@ -1,18 +1,13 @@
 // Stand-in for the enums and vector types of PJSIP's pjsua2 C# binding: the values and members the
-// telephony engine uses, plus the few the stand-in itself reports.
+// telephony engine uses.
 namespace pjsua2;
 
 public enum pjsip_status_code
 {
     PJSIP_SC_RINGING = 180,
     PJSIP_SC_OK = 200,
-    PJSIP_SC_ACCEPTED = 202,
-    PJSIP_SC_UNAUTHORIZED = 401,
     PJSIP_SC_TEMPORARILY_UNAVAILABLE = 480,
     PJSIP_SC_BUSY_HERE = 486,
-    PJSIP_SC_REQUEST_TERMINATED = 487,
-    PJSIP_SC_NOT_ACCEPTABLE_HERE = 488,
-    PJSIP_SC_DECLINE = 603,
 }
 
 public enum pjsip_inv_state

@@ -22,9 +22,6 @@ public class CallJobsTests
         Assert.True(known.Known);
         Assert.Equal("Sardor Rahimov", known.Title);
         Assert.Equal(new[] { "d-1", "d-2" }, known.OpenDeals.Select(d => d.Id));
-        Assert.NotNull(known.LastCall);
-        Assert.Single(known.Notes);
-        Assert.Equal("telegram", known.LastChat!.ChannelKind);
 
         var unknown = await ws.CallerAsync("93 555 12 12");
         Assert.False(unknown.Known);

@@ -5,17 +5,6 @@ using pjsua2;
 
 namespace ObsaTia.Core.Tests;
 
-/// <summary>
-/// The tests' logs and files go to a data folder of their own, not the user's (LocalApplicationData
-/// follows XDG_DATA_HOME off Windows).
-/// </summary>
-static class TestDataFolder
-{
-    [ModuleInitializer]
-    internal static void Use() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "obsatia-tests")).FullName);
-}
-
 /// <summary>One pjsua library per process: the phone tests run one at a time, apart from all others.</summary>
 [CollectionDefinition("phone", DisableParallelization = true)]
 public class PhoneCollection { }

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
 using ObsaTia.Core.Api;
 using ObsaTia.Core.Infra;
@@ -6,6 +7,17 @@ using ObsaTia.Core.Telephony;
 using ObsaTia.Stubs.OperatorApi;
 
 namespace ObsaTia.Core.Tests;
+
+/// <summary>
+/// The tests' logs and files go to a data folder of their own, not the user's (LocalApplicationData
+/// follows XDG_DATA_HOME off Windows).
+/// </summary>
+static class TestDataFolder
+{
+    [ModuleInitializer]
+    internal static void Use() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "obsatia-tests")).FullName);
+}
 
 /// <summary>The operator API stand-in, in-process on a free loopback port, for one test.</summary>
 sealed class StandInServer : IAsyncDisposable

@@ -20,7 +20,6 @@ internal static class SingleInstance
     /// <summary>True when this process now holds the lock; false when another copy does.</summary>
     public static bool TryAcquire()
     {
-        if (_mutex != null) return true;
         var m = new Mutex(true, @"Local\" + Name, out var created);
         if (!created) { m.Dispose(); return false; }
         _mutex = m;
@@ -30,7 +29,7 @@ internal static class SingleInstance
     public static void Release()
     {
         if (_mutex == null) return;
-        try { _mutex.ReleaseMutex(); } catch (ApplicationException) { }
+        _mutex.ReleaseMutex();
         _mutex.Dispose();
         _mutex = null;
     }

@@ -78,7 +78,7 @@ internal sealed class Tray : IDisposable
         AppendMenu(m, 0, CmdOpen, L.T("tray.open"));
         AppendMenu(m, MF_SEPARATOR, 0, null);
         foreach (var s in Enum.GetValues<OperatorStatus>())
-            AppendMenu(m, s == _status ? MF_CHECKED : 0, CmdStatus + (int)s, L.T("status." + s.ToString().ToLowerInvariant()));
+            AppendMenu(m, s == _status ? MF_CHECKED : 0, CmdStatus + (int)s, StatusText.Label(s));
         AppendMenu(m, MF_SEPARATOR, 0, null);
         AppendMenu(m, 0, CmdQuit, L.T("tray.quit"));
         GetCursorPos(out var p);
@@ -118,8 +118,8 @@ internal sealed class Tray : IDisposable
     uint Colour() =>
         _status == OperatorStatus.Offline ? 0x8A8FA8u
         : !_phoneUp ? 0xE5484Du
-        : _status == OperatorStatus.Available ? 0x22C55Eu
-        : 0xF5A524u;
+        : _status == OperatorStatus.Available ? 0x2FCB78u
+        : 0xF5B544u;
 
     /// <summary>A round dot in the status colour, anti-aliased, at the small-icon size.</summary>
     nint Dot()

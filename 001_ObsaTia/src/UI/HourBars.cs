@@ -13,10 +13,10 @@ namespace ObsaTia.UI;
 public sealed class HourBars : Grid
 {
     public static readonly DependencyProperty HoursProperty =
-        DependencyProperty.Register(nameof(Hours), typeof(object), typeof(HourBars),
+        DependencyProperty.Register(nameof(Hours), typeof(IEnumerable<HourLoad>), typeof(HourBars),
             new PropertyMetadata(null, (d, _) => ((HourBars)d).Draw()));
 
-    public object? Hours { get => GetValue(HoursProperty); set => SetValue(HoursProperty, value); }
+    public IEnumerable<HourLoad>? Hours { get => (IEnumerable<HourLoad>?)GetValue(HoursProperty); set => SetValue(HoursProperty, value); }
 
     public HourBars()
     {
@@ -26,9 +26,7 @@ public sealed class HourBars : Grid
 
     private void Draw()
     {
-        // Only an IEnumerable<HourLoad> is drawn; any other type leaves the previous drawing in
-        // place.
-        var hours = (Hours as IEnumerable<HourLoad>)?.ToList();
+        var hours = Hours?.ToList();
         var w = ActualWidth; var h = ActualHeight;
         if (hours is null || w <= 0 || h <= 0) return;
         Children.Clear();

@@ -9,7 +9,7 @@ namespace ObsaTia.UI;
 
 /// <summary>
 /// The live dot: a solid dot with a ring that swells out of it to the edge of the box and fades,
-/// over and over. The Pulse.* styles give it its size and Fill.
+/// over and over. Its style gives it its Fill; callers size it.
 /// </summary>
 public sealed class Pulse : Grid
 {

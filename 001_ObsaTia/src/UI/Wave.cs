@@ -49,7 +49,6 @@ public sealed class Wave : Grid
         Loaded += (_, _) => Play();
         Unloaded += (_, _) => _swing.Stop();
         Paint();
-        Play();
     }
 
     private void Play()

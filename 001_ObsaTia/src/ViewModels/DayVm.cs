@@ -78,11 +78,13 @@ public sealed class DayVm
     public Visibility QueueVisibility => HasQueue ? Visibility.Visible : Visibility.Collapsed;
     public Visibility EmptyVisibility => HasQueue ? Visibility.Collapsed : Visibility.Visible;
     public string    QueueCount      => Queue.Count.ToString();
-    public string    MissedCount     => (Day.Count(QueueKind.Missed) + Day.Count(QueueKind.Callback)).ToString();
+    /// <summary>Missed calls, with the callbacks the live queue owes for them.</summary>
+    private int Missed => Day.Count(QueueKind.Missed) + Day.Count(QueueKind.Callback);
+    public string    MissedCount     => Missed.ToString();
     /// <summary>
     /// Counted twice per read, once for the text and once for the style choice.
     /// </summary>
-    public Style     MissedCountStyle => Styles.Get(Day.Count(QueueKind.Missed) + Day.Count(QueueKind.Callback) > 0 ? "X.Bad" : "X.Lo");
+    public Style     MissedCountStyle => Styles.Get(Missed > 0 ? "X.Bad" : "X.Lo");
     public string StreakDays => L.T("mot.days");
     public string TasksCount    => Day.Count(QueueKind.Task).ToString();
     public string CampaignCount => Day.Count(QueueKind.Campaign).ToString();

@@ -117,7 +117,7 @@ public sealed class MateVm
     public string Ext      => M.Ext;
 
     // The line under the name tells the current state plainly: who is free, who is on a call, who is
-    // on a break, who is away.
+    // on a break, who is offline.
     public string State => M.State switch
     {
         MateState.Busy   => M.Detail,

@@ -11,8 +11,6 @@ namespace ObsaTia.Core.Coach;
 /// </summary>
 public sealed class WasapiPracticeAudio : IPracticeAudio
 {
-    private static readonly Guid SubtypeFloat = new("00000003-0000-0010-8000-00aa00389b71"); // KSDATAFORMAT_SUBTYPE_IEEE_FLOAT
-
     private readonly string? _microphone;
     private readonly string? _speaker;
     private readonly bool _echoCancellation;
@@ -78,7 +76,7 @@ public sealed class WasapiPracticeAudio : IPracticeAudio
         // Without the DSP the device's mix format is folded to mono and brought to 16 kHz here.
         _capture = new WasapiCapture(mic, true);
         var f = _capture.WaveFormat;
-        var isFloat = f.Encoding == WaveFormatEncoding.IeeeFloat || (f as WaveFormatExtensible)?.SubFormat == SubtypeFloat;
+        var isFloat = f.Encoding == WaveFormatEncoding.IeeeFloat || (f as WaveFormatExtensible)?.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
         var resampler = new LinearResampler(f.SampleRate, PracticeCall.SampleRate);
         _capture.DataAvailable += (_, e) =>
         {

@@ -262,8 +262,8 @@ public sealed class Workspace : IDisposable
             var brief = Try(() => _api.BriefAsync(ct), "brief");
             var unread = Try(() => _api.UnreadAsync(ct), "unread");
             await Task.WhenAll(team, calls, tasks, camps, coach, board, brief, unread).ConfigureAwait(false);
-            // Seeded here rather than in the post, so the event loop's first poll, which starts
-            // right after the first refresh, already skips the history.
+            // Seeded before the post: the event loop's first poll starts right after the first
+            // refresh and must skip the history.
             if (_lastEvent == 0 && coach.Result is not null) _lastEvent = coach.Result.LastEventId;
 
             _post(() =>

@@ -209,8 +209,8 @@ public static class PhoneCheck
                 }
                 else if (s.Reg == PhoneReg.Failed || (s.Reg == PhoneReg.NoAccount && tried))
                 {
-                    // Failed and NoAccount end the wait at once instead of running out the whole
-                    // timeout.
+                    // Failed, and NoAccount once an account was tried, end the wait at once instead
+                    // of running out the whole timeout.
                     registered.TrySetResult(false);
                 }
                 tried |= s.Reg == PhoneReg.Registering;

@@ -1,4 +1,3 @@
-
 namespace ObsaTia.Core.Telephony;
 
 /// <summary>

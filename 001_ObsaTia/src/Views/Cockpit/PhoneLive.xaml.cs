@@ -93,10 +93,10 @@ public sealed partial class PhoneLive : UserControl
         {
             ConsultCard.Visibility = Visibility.Visible;
             // Falls back to the number when the consulted party has no display name, and adds a
-            // calling suffix until the consult leg is confirmed.
+            // calling suffix until the consult leg is connected.
             ConsultText.Text = L.T("transfer.consulting", ("who", k.Display.Length > 0 ? k.Display : k.Number))
                 + (k.State == CallState.Connected ? "" : " · " + L.T("call.calling"));
-            // Joining is allowed only once the consult leg is confirmed.
+            // Joining is allowed only once the consult leg is connected.
             JoinButton.IsEnabled = k.State == CallState.Connected;
         }
         else ConsultCard.Visibility = Visibility.Collapsed;

@@ -20,6 +20,5 @@ internal static class DeviceNames
     }
 
     /// <summary>The position of <paramref name="wanted"/> among the labels, or -1 (none wanted, or not there).</summary>
-    public static int Resolve(List<string> labels, string? wanted)
-        => wanted is null ? -1 : DeviceMatch.Find(labels, wanted);
+    public static int Resolve(IReadOnlyList<string> labels, string? wanted) => DeviceMatch.Find(labels, wanted ?? "");
 }

@@ -98,7 +98,7 @@ internal sealed class Ringer : IDisposable
             var caps = new WaveOutCaps();
             names.Add(waveOutGetDevCapsW(i, ref caps, Marshal.SizeOf<WaveOutCaps>()) == 0 ? caps.Name : "");
         }
-        var at = DeviceNames.Resolve(DeviceNames.Label(names).ToList(), label);
+        var at = DeviceNames.Resolve(DeviceNames.Label(names), label);
         return at < 0 ? WaveMapper : at;
     }
 
