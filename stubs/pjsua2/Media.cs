@@ -3,7 +3,7 @@
 // sound card, so the device list is empty and the device is silent; startTransmit/stopTransmit link
 // ports in the bridge, which FarEnd reads (whether the operator's microphone reaches a call).
 // The native exports SipEngine opens a real device with (PjNative.absgo_snd_set/_is_active) are not
-// stood in for: runs here use NullSound, which never calls them.
+// stood in for: with no device listed the engine stays on the null sound device and never calls them.
 namespace pjsua2;
 
 public sealed class AudDevManager

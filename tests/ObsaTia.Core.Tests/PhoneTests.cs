@@ -75,6 +75,18 @@ public sealed class PhoneTests : IDisposable
     }
 
     [Fact]
+    public void The_programs_own_phone_registers_on_the_null_sound_device()
+    {
+        _phone.Dispose();   // the program's phone, as App builds it: no NullSound asked for
+        using var phone = PhoneFactory.Create(new Infra.AppSettings());
+        PhoneSnapshot After(PhoneReg from) => Until(() => phone.Snapshot.Reg is var r && r != from && r != PhoneReg.Registering ? phone.Snapshot : null, "past " + from);
+        phone.Start();
+        After(PhoneReg.Starting);   // the engine is up before the signed-in config arrives
+        phone.Apply(Config());
+        Assert.Equal(PhoneReg.Registered, After(PhoneReg.NoAccount).Reg);
+    }
+
+    [Fact]
     public void Apply_registers_and_an_unusable_config_keeps_the_account()
     {
         Register();
@@ -170,6 +182,29 @@ public sealed class PhoneTests : IDisposable
         _phone.ToggleHold(line.LineId);
         Line(CallState.Connected);
         Assert.False(Far(c => c.Id == far.Id).Held);
+    }
+
+    [Fact]
+    public void A_call_held_for_call_waiting_is_resumed_and_ends_after_the_second_call()
+    {
+        Register();
+        var (a, aFar) = Ringing("998935550011", "call-a");
+        _phone.Answer(a.LineId);
+        Line(CallState.Connected);
+        var (b, bFar) = Ringing("998935550012", "call-b");
+        _phone.Answer(b.LineId);
+        Until(s => s.Calls.Any(c => c.LineId == a.LineId && c.State == CallState.Held) && s.Calls.Any(c => c.LineId == b.LineId && c.State == CallState.Connected));
+
+        FarEnd.Hangup(bFar);
+        Event(PhoneEventKind.Ended, b.LineId);
+        var held = Until(s => s.Calls.Count == 1).Calls.Single();
+        Assert.Equal((a.LineId, CallState.Held), (held.LineId, held.State));
+
+        _phone.ToggleHold(a.LineId);
+        Line(CallState.Connected);
+        FarEnd.Hangup(aFar);
+        Event(PhoneEventKind.Ended, a.LineId);
+        Until(s => s.Calls.Count == 0);
     }
 
     [Fact]

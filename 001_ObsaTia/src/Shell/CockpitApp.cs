@@ -331,9 +331,7 @@ internal sealed class CockpitApp : IDisposable
         _snap = s;
         if (_shell?.PhoneView is PhoneIdle idle) idle.SetRegistration(s.Reg, s.Detail);
         _win.PhoneChanged(s);          // the tray dot
-        // An outbound call on the line becomes the live call.
-        foreach (var c in s.Calls.Where(c => !c.Inbound && !c.Consult))
-            if (_call == null && _wrap == null) BeginCall(c);
+        TakeFreeLine();
         // A registration renewal recreates the call object with the same line/call id:
         // refresh the live pane so neither the pane nor its mute state goes stale.
         if (_call != null)
@@ -351,6 +349,15 @@ internal sealed class CockpitApp : IDisposable
         // The ring is gone from the snapshot, so the card and its toast go too, whether the ring
         // was answered, declined or missed.
         if (ringing == null && _ringLine >= 0) StopRing();
+    }
+
+    /// <summary>Once the card is free (no live call, no wrap-up), a line that is up and not ringing
+    /// becomes the live call: an outbound call, or a call held for call waiting whose other call ended.</summary>
+    private bool TakeFreeLine()
+    {
+        var c = _call == null && _wrap == null ? _snap.Calls.FirstOrDefault(x => !x.Consult && (!x.Inbound || x.State != CallState.Ringing)) : null;
+        if (c != null) BeginCall(c);
+        return c != null;
     }
 
     private void OnPhoneEvent(PhoneEvent e)
@@ -483,7 +490,7 @@ internal sealed class CockpitApp : IDisposable
         // Leaving the call route keeps other routes where they were; only the call stage falls
         // back to home.
         _route = _route == "call" ? "home" : _route;
-        Render();
+        if (!TakeFreeLine()) Render();
         _ = _ws.RefreshNowAsync();      // today changed: an outcome moved the target
     }
 
@@ -524,7 +531,7 @@ internal sealed class CockpitApp : IDisposable
         if (_beforeWrap == OperatorStatus.Available && _ws.StatusKind == OperatorStatus.Break && _ws.Status.Reason == StatusText.WrapUpReason)
             _ = SetStatusAsync(OperatorStatus.Available, null);
         _beforeWrap = null;
-        RenderPhone();
+        if (!TakeFreeLine()) RenderPhone();
         _ = _ws.RefreshNowAsync();
     }
 

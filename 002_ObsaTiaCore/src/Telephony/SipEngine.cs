@@ -1998,7 +1998,7 @@ internal sealed class SipEngine
         // A privacy block overrides any other problem text.
         if (!noMic && AudioEndpoints.MicrophoneBlockedByPrivacy()) problem = PhoneText.MicBlocked;
         Log.Info($"sip: audio ({reason}): capture={Describe(caps, usedCap, noMic)} playback={Describe(plays, usedPlay, noSpk)} " +
-                 $"mode={(noMic ? "speaker-only" : "normal")} reopen={reopen} open={PjNative.absgo_snd_is_active() != 0} " +
+                 $"mode={(noMic ? "speaker-only" : "normal")} reopen={reopen} open={!_nullSound && PjNative.absgo_snd_is_active() != 0} " +
                  $"note='{plan.Note}' problem='{problem}' " +
                  $"[caps: {string.Join(", ", caps.Select(c => c.name))}] [plays: {string.Join(", ", plays.Select(p => p.name))}]");
 
