@@ -236,7 +236,7 @@ public partial class App : Application
             Theme = new ThemeService(Settings, DispatcherQueue.GetForCurrentThread());
             var dispatcher = DispatcherQueue.GetForCurrentThread();
             var op = new OperatorApi(new ApiClient(api, AppInfo.UserAgent));
-            var phone = new FakePhone(autoStatus: true);
+            var phone = new FakePhone(registered: true);
             var ws = new Workspace(op, new MemoryTokenStore(), phone, Settings, act => dispatcher.TryEnqueue(() => act()));
             _window = new MainWindow(true);
             _app = new CockpitApp(_window, ws, phone);

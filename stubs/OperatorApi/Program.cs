@@ -1,11 +1,12 @@
 // Stand-in for the operator HTTP API server (and its update feed), which cannot be had here: a
 // small working replacement, in memory, seeded from the core's DemoData. Only the endpoints that
-// OperatorApi and Updater call; the legacy /api/softphone endpoints are left out.
+// OperatorApi and Updater call.
 //   dotnet run --project stubs/OperatorApi -- --urls http://127.0.0.1:5080
 // Settings (command line --Name value, or environment): SipHost (default 127.0.0.1, this machine)
 // and SipPort (5061) for desktop-config; ReleaseVersion (default: the core's own version, empty =
 // nothing published); PracticeMaxSeconds (300); OldServer=true answers 404 on
-// /api/operator/status and /api/calls/{id}/wrapup, as a server from before them.
+// /api/operator/status and /api/calls/{id}/wrapup, as a server from before them, and serves the
+// legacy /api/softphone status endpoints instead.
 using ObsaTia.Stubs.OperatorApi;
 
 StandIn.Build(args).Run();

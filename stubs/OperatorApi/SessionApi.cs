@@ -5,6 +5,7 @@ using ObsaTia.Core.Api;
 namespace ObsaTia.Stubs.OperatorApi;
 
 sealed record ReadRequest(bool All, List<string>? Ids);
+sealed record SoftphoneStatus(bool Paused);
 
 static class SessionApi
 {
@@ -52,19 +53,22 @@ static class SessionApi
         {
             if (app.Configuration.GetValue<bool>("OldServer")) return Results.NotFound();
             if (req.Status is not ("available" or "break" or "offline")) return Store.Fail(400, "invalid_status", "unknown status " + req.Status);
-            var me = Store.Me(ctx);
-            var st = new StatusDto { Status = req.Status, Reason = req.Status == "break" ? req.Reason : null, Since = Store.Now };
-            lock (s.Gate)
-            {
-                s.Status[me.Id] = st;
-                if (s.OperatorOf(me) is { } o)
-                {
-                    o.Status = st.Status;
-                    o.Paused = st.Status == "break";
-                    o.Online = st.Status != "offline";
-                }
-            }
-            return Store.Ok(st);
+            return Store.Ok(SetStatus(s, Store.Me(ctx), req.Status, req.Reason));
+        });
+
+        // A server from before /api/operator/status keeps only the softphone's paused flag, over the
+        // same stored status: paused is any status but available.
+        app.MapGet("/api/softphone", (HttpContext ctx) =>
+        {
+            if (!app.Configuration.GetValue<bool>("OldServer")) return Results.NotFound();
+            lock (s.Gate) return Store.Ok(new SoftphoneStatus((s.Status.GetValueOrDefault(Store.Me(ctx).Id) ?? new StatusDto()).Status != "available"));
+        });
+
+        app.MapPut("/api/softphone/status", (SoftphoneStatus req, HttpContext ctx) =>
+        {
+            if (!app.Configuration.GetValue<bool>("OldServer")) return Results.NotFound();
+            SetStatus(s, Store.Me(ctx), req.Paused ? "break" : "available", null);
+            return Store.Ok(req);
         });
 
         app.MapGet("/api/operators", () => { lock (s.Gate) return Store.Ok(s.Demo.Operators); });
@@ -95,6 +99,22 @@ static class SessionApi
                 return Store.Ok(Unread(Mine(s, ctx)));
             }
         });
+    }
+
+    static StatusDto SetStatus(Store s, MemberInfo me, string status, string? reason)
+    {
+        var st = new StatusDto { Status = status, Reason = status == "break" ? reason : null, Since = Store.Now };
+        lock (s.Gate)
+        {
+            s.Status[me.Id] = st;
+            if (s.OperatorOf(me) is { } o)
+            {
+                o.Status = st.Status;
+                o.Paused = st.Status == "break";
+                o.Online = st.Status != "offline";
+            }
+        }
+        return st;
     }
 
     static IEnumerable<StoredNotification> Mine(Store s, HttpContext ctx) =>

@@ -34,9 +34,14 @@ public class CallJobsTests
         await using var server = await StandInServer.StartAsync();
         using var ws = await server.SignedInAsync();
 
+        Assert.False((await ws.CallerAsync("998935551212")).Known);
         var contact = await ws.Api.CreateContactAsync(new ContactInput { Name = "Aziz Karimov", Phone = "+998 93 555 12 12" });
         var card = await CallerProfile.ForContactAsync(ws.Api, "998935551212", contact, ws.OperatorNames, ws.Pipelines);
         Assert.Equal(("Aziz Karimov", "998935551212"), (card.Title, contact.Phone));
+
+        // The next ring from the same number finds the saved contact.
+        var again = await ws.CallerAsync("998935551212");
+        Assert.Equal((true, "Aziz Karimov"), (again.Known, again.Title));
     }
 
     [Fact]

@@ -104,9 +104,16 @@ public class SessionJobsTests
         await using var server = await StandInServer.StartAsync("--OldServer", "true");
         using var ws = await server.SignedInAsync();
 
-        // The stand-in has no legacy endpoint either, so that call ends in its own 404.
-        Assert.True((await Assert.ThrowsAsync<ApiException>(() => ws.Api.GetStatusAsync())).NotFound);
+        // The seeded operator is available, so not paused.
+        Assert.Equal("available", (await ws.Api.GetStatusAsync()).Status);
         Assert.True(ws.Api.StatusFallback);
+        foreach (var (status, readBack) in new[] { (OperatorStatus.Break, "break"), (OperatorStatus.Available, "available"), (OperatorStatus.Offline, "break") })
+        {
+            await ws.SetStatusAsync(status);
+            Assert.Equal(readBack, (await ws.Api.GetStatusAsync()).Status);
+        }
+
+        // Once turned, the legacy endpoint is asked even when the new one would answer again.
         server.App.Configuration["OldServer"] = "false";
         Assert.True((await Assert.ThrowsAsync<ApiException>(() => ws.SetStatusAsync(OperatorStatus.Break))).NotFound);
     }

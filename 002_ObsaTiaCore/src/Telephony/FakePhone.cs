@@ -33,18 +33,18 @@ public sealed class FakePhone : IPhone
     // call straight back into the phone, which would deadlock a lock held across the raise.
     private readonly List<Action> _outbox = [];
 
-    /// <param name="autoStatus">
+    /// <param name="registered">
     /// Open for business at construction, for scenarios that start on the incoming-call
     /// screen. The flip does not go through the command list. Equivalent to setting
     /// <see cref="AlwaysRegistered"/>.
     /// </param>
-    public FakePhone(bool autoStatus = false, Func<DateTime>? utcNow = null)
+    public FakePhone(bool registered = false, Func<DateTime>? utcNow = null)
     {
         // The clock is injectable, so tests can fix every timestamp the phone stamps.
         _now = utcNow ?? (() => DateTime.UtcNow);
         // Settle reads this flag, so setting it here has the same effect as setting the property
         // later.
-        AlwaysRegistered = autoStatus;
+        AlwaysRegistered = registered;
         // The snapshot starts in its initial state, stamped with the clock's current time as its
         // last registration change.
         _snapshot = PhoneSnapshot.Initial with { RegChangedUtc = _now() };
