@@ -61,7 +61,7 @@ static class SessionApi
         app.MapGet("/api/softphone", (HttpContext ctx) =>
         {
             if (!app.Configuration.GetValue<bool>("OldServer")) return Results.NotFound();
-            lock (s.Gate) return Store.Ok(new SoftphoneStatus((s.Status.GetValueOrDefault(Store.Me(ctx).Id) ?? new StatusDto()).Status != "available"));
+            lock (s.Gate) return Store.Ok(new SoftphoneStatus(s.Status.GetValueOrDefault(Store.Me(ctx).Id)?.Status != "available"));
         });
 
         app.MapPut("/api/softphone/status", (SoftphoneStatus req, HttpContext ctx) =>

@@ -79,11 +79,10 @@ public sealed class PhoneTests : IDisposable
     {
         _phone.Dispose();   // the program's phone, as App builds it: no NullSound asked for
         using var phone = PhoneFactory.Create(new Infra.AppSettings());
-        PhoneSnapshot After(PhoneReg from) => Until(() => phone.Snapshot.Reg is var r && r != from && r != PhoneReg.Registering ? phone.Snapshot : null, "past " + from);
         phone.Start();
-        After(PhoneReg.Starting);   // the engine is up before the signed-in config arrives
+        Until(() => phone.Snapshot.Reg != PhoneReg.Starting ? phone.Snapshot : null, "the engine");   // up before the signed-in config arrives
         phone.Apply(Config());
-        Assert.Equal(PhoneReg.Registered, After(PhoneReg.NoAccount).Reg);
+        Assert.Equal(PhoneReg.Registered, Until(() => phone.Snapshot.Reg is PhoneReg.Registered or PhoneReg.EngineError ? phone.Snapshot : null, "registration").Reg);
     }
 
     [Fact]

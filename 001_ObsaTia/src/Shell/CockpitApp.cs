@@ -355,7 +355,8 @@ internal sealed class CockpitApp : IDisposable
     /// becomes the live call: an outbound call, or a call held for call waiting whose other call ended.</summary>
     private bool TakeFreeLine()
     {
-        var c = _call == null && _wrap == null ? _snap.Calls.FirstOrDefault(x => !x.Consult && (!x.Inbound || x.State != CallState.Ringing)) : null;
+        if (_call != null || _wrap != null) return false;
+        var c = _snap.Calls.FirstOrDefault(x => !x.Consult && (!x.Inbound || x.State != CallState.Ringing));
         if (c != null) BeginCall(c);
         return c != null;
     }
