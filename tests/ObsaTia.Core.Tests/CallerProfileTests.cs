@@ -42,4 +42,12 @@ public class CallerProfileTests
         Assert.Equal("", p.OwnerName);
         Assert.Equal(Text.Phone.Pretty("998901234567"), p.Title);
     }
+
+    [Fact]
+    public void A_service_code_shows_as_stored_and_only_a_home_number_is_mobile()
+    {
+        Assert.Equal("*160#", Text.Phone.Pretty("*160#"));
+        Assert.Equal(("", false), (Text.Phone.Carrier("+380901234567"), Text.Phone.IsMobile("+380901234567")));
+        Assert.True(Text.Phone.IsMobile("+998 90 123 45 67"));
+    }
 }

@@ -189,9 +189,9 @@ public static class DayBuilder
                 priority = t.DueAt is { } d0 && d0 < now ? 1
                          : t.DueAt is { } d2 && d2 < todayEnd ? 2 : 3;
             }
-            // Callbacks show their age. Tasks due today show a clock time, and tasks due later
-            // show a date.
-            var meta = isCb ? Fmt.Ago(now - t.CreatedAt) : t.DueAt is { } d ? (d < todayEnd ? Fmt.Clock(d) : Fmt.ShortDate(d)) : "";
+            // Callbacks show their age. Tasks due today show a clock time, and tasks due on another
+            // day show a date.
+            var meta = isCb ? Fmt.Ago(now - t.CreatedAt) : t.DueAt is { } d ? (d >= todayStart && d < todayEnd ? Fmt.Clock(d) : Fmt.ShortDate(d)) : "";
             items.Add(new QueueItem(
                 Kind: isCb ? QueueKind.Callback : QueueKind.Task,
                 Priority: priority, Title: display, Phone: ph,

@@ -283,7 +283,8 @@ public sealed class Workspace : IDisposable
                 Changed?.Invoke();
             });
         }
-        finally { _refresh.Release(); }
+        // A refresh still in flight when the workspace is disposed finds the semaphore gone.
+        finally { try { _refresh.Release(); } catch (ObjectDisposedException) { } }
     }
 
     private async Task RefreshTeamAsync(CancellationToken ct)

@@ -44,7 +44,8 @@ public static class Phone
     public static string Pretty(string? raw)
     {
         var d = DigitsOf(raw);
-        if (d.Length == 0) return raw ?? "";
+        // Service codes (*160, *123#) are shown as stored, as Normalize keeps them.
+        if (d.Length == 0 || raw!.StartsWith('*') || raw.Contains('#')) return raw ?? "";
         if (d.Length == 12 && d.StartsWith("998"))
             return $"+998{Nbsp}{d.Substring(3, 2)}{Nbsp}{d.Substring(5, 3)}{Nbsp}{d.Substring(8, 2)}{Nbsp}{d[10..]}";
         // A bare 9-digit local number is shown in full international form.
@@ -161,7 +162,7 @@ public static class Phone
     public static bool IsMobile(string? raw)
     {
         var n = Normalize(raw);
-        if (n is null || n.Length != 12) return false;
+        if (n is null || n.Length != 12 || !n.StartsWith("998")) return false;
         // The list matches the mobile codes in Carrier; a code added in one place must also be
         // added in the other.
         return n.Substring(3, 2) is "90" or "50" or "91" or "93" or "33" or "94" or "88" or "98" or "97" or "77" or "95" or "99";

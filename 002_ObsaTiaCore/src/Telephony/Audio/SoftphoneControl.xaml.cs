@@ -14,9 +14,10 @@ internal enum FormFactor
 }
 
 /// <summary>
-/// Capture is 0 and Render is 1; values cast directly from the numeric data-flow code.
+/// Render is 0 and Capture is 1, as the platform numbers its data flow, so the numeric code casts
+/// directly to this enum.
 /// </summary>
-internal enum EndpointFlow { Capture = 0, Render = 1 }
+internal enum EndpointFlow { Capture = 1, Render = 0 }
 
 internal enum RouteKind
 {
