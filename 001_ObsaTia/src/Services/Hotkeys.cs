@@ -16,18 +16,20 @@ internal sealed class Hotkeys : IDisposable
     const uint MOD_NOREPEAT = 0x4000;
     readonly nint _hwnd;
     readonly Dictionary<int, Action> _ids = new();
+    readonly Func<uint, nint, nint, bool> _hook;
 
     public Hotkeys(nint hwnd)
     {
         _hwnd = hwnd;
         // Returning true marks WM_HOTKEY as handled only for ids this instance registered; other
         // messages pass on.
-        WindowSizing.Hooks.Add((msg, w, _) =>
+        _hook = (msg, w, _) =>
         {
             if (msg != WM_HOTKEY || !_ids.TryGetValue((int)w, out var a)) return false;
             Pressed?.Invoke(a);
             return true;
-        });
+        };
+        WindowSizing.Hooks.Add(_hook);
     }
 
     /// <summary>Numpad keys and F1–F24.</summary>
@@ -80,7 +82,7 @@ internal sealed class Hotkeys : IDisposable
     /// Only successfully registered ids are unregistered.
     /// </summary>
     void Clear() { foreach (var id in _ids.Keys) UnregisterHotKey(_hwnd, id); _ids.Clear(); }
-    public void Dispose() => Clear();
+    public void Dispose() { Clear(); WindowSizing.Hooks.Remove(_hook); }
 
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool RegisterHotKey(nint hWnd, int id, uint mods, uint vk);

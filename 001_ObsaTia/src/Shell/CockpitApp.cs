@@ -377,6 +377,9 @@ internal sealed class CockpitApp : IDisposable
                 // The ring ended before anyone answered, so its card and toast are removed here as
                 // well as by the next snapshot.
                 if (e.Call.LineId == _ringLine) StopRing();   // ringing → Missed
+                // A ring declined or missed leaves its looked-up caller behind; the line's next call
+                // must not take it.
+                _callers.Remove(e.Call.LineId);
                 // ONLY the call's own end — a consult line ending must not end the customer's call
                 if (_call != null && e.Call.LineId == _call.LineId && !e.Call.Consult) EndCall(e.Call);
                 break;
@@ -402,8 +405,9 @@ internal sealed class CockpitApp : IDisposable
         try
         {
             caller = new CallerVm(await _ws.CallerAsync(number));
-            // Cached by line so BeginCall reuses the profile and skips a second lookup.
-            _callers[c.LineId] = caller;
+            // Cached by line so BeginCall reuses the profile and skips a second lookup, unless the
+            // call ended during the lookup.
+            if (_snap.Calls.Any(x => x.LineId == c.LineId)) _callers[c.LineId] = caller;
             // The caller lookup is slow; by the time it returns the ring may be answered or gone,
             // so the card is redrawn only if the same line still rings.
             if (_ringLine == c.LineId) ShowRingCard(c, caller);
@@ -456,7 +460,7 @@ internal sealed class CockpitApp : IDisposable
         {
             var profile = await _ws.CallerAsync(call.Number);
             call.Caller = new CallerVm(profile);
-            _callers[call.LineId] = call.Caller;
+            if (_snap.Calls.Any(x => x.LineId == call.LineId)) _callers[call.LineId] = call.Caller;
             // The lookup may return after the call ended or another began; redraw only for the
             // call still live.
             if (_call == call) Render();

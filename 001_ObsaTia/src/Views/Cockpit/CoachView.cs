@@ -23,6 +23,7 @@ public sealed class CoachView : UserControl
     private readonly StackPanel _body = new() { Padding = new Thickness(28, 22, 28, 32), Spacing = 22 };
     private CoachBriefState _brief;
     private PracticeState? _practice;
+    private bool _practiceFailed;
 
     private static Style S(string k) => (Style)Microsoft.UI.Xaml.Application.Current.Resources[k];
 
@@ -42,7 +43,7 @@ public sealed class CoachView : UserControl
     private async Task LoadAsync()
     {
         try { _brief = await _ws.Api.BriefAsync(); } catch (Exception ex) { Log.Warn("brief: " + ex.Message); }
-        try { _practice = await _ws.Api.PracticeStateAsync(); } catch (Exception ex) { Log.Warn("practice: " + ex.Message); }
+        try { _practice = await _ws.Api.PracticeStateAsync(); } catch (Exception ex) { Log.Warn("practice: " + ex.Message); _practiceFailed = true; }
         Render();
     }
 
@@ -195,7 +196,7 @@ public sealed class CoachView : UserControl
         col.Children.Add(new TextBlock { Text = L.T("coach.practice"), Style = S("X.Section") });
         if (_practice is null)
         {
-            col.Children.Add(new TextBlock { Text = L.T("coach.loading"), Style = S("X.Lo") });
+            col.Children.Add(new TextBlock { Text = L.T(_practiceFailed ? "misc.error" : "coach.loading"), Style = S("X.Lo") });
             card.Child = col;
             return card;
         }

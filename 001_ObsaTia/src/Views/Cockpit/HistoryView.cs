@@ -37,8 +37,8 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
         Empty.Text = L.T("history.empty");
         BuildFilters();
         BuildList();
-        // Stop the player when leaving.
-        Unloaded += (_, _) => { _tick.Stop(); _player?.Dispose(); _player = null; };
+        // Stop the player when leaving; a download still running then makes no player.
+        Unloaded += (_, _) => { _tick.Stop(); _player?.Dispose(); _player = null; _selected = null; };
         _tick.Tick += (_, _) => Progress();
         // An explicit id wins; otherwise the first call under the current filter opens, and with
         // an empty list nothing opens.
@@ -193,7 +193,12 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
         // Play the first take that still has audio.
         RecordingDto? rec = c.Recordings?.FirstOrDefault(r => !r.Deleted);
         // With no analysis the transcript is empty and only the player bar is shown.
-        if (rec is not null) Detail.Children.Add(await PlayerAsync(rec, analysis?.Transcript ?? [], at));
+        if (rec is not null)
+        {
+            var player = await PlayerAsync(rec, analysis?.Transcript ?? [], at);
+            // The download is awaited as well, so the selection is checked again.
+            if (_selected == id) Detail.Children.Add(player);
+        }
         else Detail.Children.Add(new TextBlock
         {
             Text = L.T(denied ? "history.noAccess" : "history.noRecording"),
@@ -268,6 +273,7 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
 
     private async Task<FrameworkElement> PlayerAsync(RecordingDto rec, List<TranscriptTurn> transcript, int? at)
     {
+        var selected = _selected;
         var box = new StackPanel { Spacing = 12 };
 
         var bar = new Border { Style = S("Lift"), Padding = new Thickness(16, 12, 16, 12) };
@@ -304,10 +310,12 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
         try
         {
             byte[] bytes = await _api.RecordingAsync(rec.Name);
+            // Another call was opened, or the view left, during the download: no player is made.
+            if (_selected != selected) return box;
             // The whole recording is downloaded into memory first, then exposed as a stream the
             // media source can read. The source is declared as WAV audio.
             IRandomAccessStream ras = new MemoryStream(bytes).AsRandomAccessStream();
-            _player = new MediaPlayer
+            var player = _player = new MediaPlayer
             {
                 AutoPlay = false,
                 Source = MediaSource.CreateFromStream(ras, "audio/wav"),
@@ -318,6 +326,8 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
                 playIcon.Kind = s.PlaybackState == Windows.Media.Playback.MediaPlaybackState.Playing ? "pause-fill" : "play-fill");
             _player.MediaOpened += (_, _) => DispatcherQueue.TryEnqueue(() =>
             {
+                // The player may have been dropped or replaced before this queued callback runs.
+                if (_player != player) return;
                 // NaturalDuration is only known once the media has opened; the floor of 1 keeps
                 // the slider range valid for empty or sub-second audio. A 0.4-second clip still
                 // gets a 0..1 slider.

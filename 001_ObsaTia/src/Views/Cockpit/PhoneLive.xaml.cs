@@ -70,7 +70,10 @@ public sealed partial class PhoneLive : UserControl
 
         // Every property change re-renders the whole panel, so Render must stay cheap and must not
         // change call properties itself.
-        _call.PropertyChanged += (_, _) => Render();
+        void OnChange(object? s, System.ComponentModel.PropertyChangedEventArgs e) => Render();
+        _call.PropertyChanged += OnChange;
+        // The panel is rebuilt, not reused, so a discarded one lets go of the call.
+        Unloaded += (_, _) => _call.PropertyChanged -= OnChange;
         Render();
     }
 
