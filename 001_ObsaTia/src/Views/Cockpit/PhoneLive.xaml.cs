@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using System;
+using System.ComponentModel;
 
 namespace ObsaTia.Views.Cockpit;
 
@@ -70,7 +71,7 @@ public sealed partial class PhoneLive : UserControl
 
         // Every property change re-renders the whole panel, so Render must stay cheap and must not
         // change call properties itself.
-        void OnChange(object? s, System.ComponentModel.PropertyChangedEventArgs e) => Render();
+        void OnChange(object? s, PropertyChangedEventArgs e) => Render();
         _call.PropertyChanged += OnChange;
         // The panel is rebuilt, not reused, so a discarded one lets go of the call.
         Unloaded += (_, _) => _call.PropertyChanged -= OnChange;

@@ -17,7 +17,7 @@ internal enum FormFactor
 /// Render is 0 and Capture is 1, as the platform numbers its data flow, so the numeric code casts
 /// directly to this enum.
 /// </summary>
-internal enum EndpointFlow { Capture = 1, Render = 0 }
+internal enum EndpointFlow { Render = 0, Capture = 1 }
 
 internal enum RouteKind
 {
