@@ -62,7 +62,7 @@ public static class DayBuilder
         var tOut    = g?.Outbound ?? mine.Count(c => c.Outbound);
         var tTalkSec = g?.TalkSec ?? (int)mine.Sum(c => c.TalkSeconds ?? 0);
         // Average talk time is divided only by calls with talk time, not by all calls.
-        var tAnswered = mine.Count(c => c.TalkSeconds > 0);
+        var tTalked = mine.Count(c => c.TalkSeconds > 0);
         var tInCnt  = g?.Offered ?? mine.Count(c => !c.Outbound); // шу қанча вақтда келган қўнғироқ
         var tInAnswered = mine.Count(c => !c.Outbound && c.AnsweredAt != null);
         // A server-supplied figure always takes priority over the locally counted one.
@@ -71,9 +71,9 @@ public static class DayBuilder
         var convs   = g?.Conversions ?? 0;
         var cur     = x.Coach?.Currency ?? "UZS";
 
-        CoachGoalProgress? g1(string metric) => x.Coach?.Goals.FirstOrDefault(g => g.Period == "day" && g.Metric == metric);
-        var gCall = g1("calls");
-        var gConv = g1("conversions");
+        CoachGoalProgress? DayGoal(string metric) => x.Coach?.Goals.FirstOrDefault(g => g.Period == "day" && g.Metric == metric);
+        var gCall = DayGoal("calls");
+        var gConv = DayGoal("conversions");
 
         // Yesterday's calls are counted only up to this moment a day ago, so partial days are
         // compared like for like.
@@ -89,7 +89,7 @@ public static class DayBuilder
             series(spark[0]), gCall == null ? null : (double)gCall.Value / Math.Max(1L, gCall.Target),
             gCall == null ? "" : L.T("goal.of", ("t", gCall.Target))));
         kpis.Add(new Kpi("talk",  "clock", L.T("kpi.talk"),  Fmt.Duration(tTalkSec),
-            L.T("home.talk.sub", ("avg", Fmt.Duration(tAnswered == 0 ? 0 : (double)tTalkSec/tAnswered))),
+            L.T("home.talk.sub", ("avg", Fmt.Duration(tTalked == 0 ? 0 : (double)tTalkSec/tTalked))),
             /* ydayNow */ pct(tTalkSec, ydayCalls.Sum(c => c.TalkSeconds ?? 0)), true,
             series(spark[1]), null, ""));
         // The yesterday delta here is a difference in percentage points, not a relative percent.
@@ -116,10 +116,10 @@ public static class DayBuilder
 
         // Геймификация
         var cr = x.Coach;
-        var my = x.Leaderboard?.Rows.FirstOrDefault();
-        var next = x.Leaderboard?.Rows.FirstOrDefault(r => r.Me);
-        var gapToLead = my != null && next != null && !next.Equals(my) && x.Leaderboard!.Names
-            ? Math.Max(1, my.Conversions - next.Conversions + 1) : 0;
+        var leader = x.Leaderboard?.Rows.FirstOrDefault();
+        var me = x.Leaderboard?.Rows.FirstOrDefault(r => r.Me);
+        var gapToLead = leader != null && me != null && !me.Equals(leader) && x.Leaderboard!.Names
+            ? Math.Max(1, leader.Conversions - me.Conversions + 1) : 0;
         var badge = cr?.RecentBadges.FirstOrDefault();
         var goals = (cr?.Goals ?? new List<CoachGoalProgress>())
             .Select(g => (GoalLabel(g), (double)g.Value, (double)g.Target, Fmt.Int(g.Value) + " / " + Fmt.Int(g.Target))).ToList();
