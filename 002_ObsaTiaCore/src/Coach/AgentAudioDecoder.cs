@@ -70,7 +70,7 @@ internal sealed class AgentAudioDecoder
         _format = format;
         // μ-law is always decoded as 8 kHz, whatever rate was negotiated.
         var source = format.Ulaw ? 8000 : format.Rate;
-        if (source != 16000) _resampler = new LinearResampler(source, 16000);
+        if (source != PracticeCall.SampleRate) _resampler = new LinearResampler(source, PracticeCall.SampleRate);
     }
 
     /// <summary>Сырой аудио-payload агента → 16-bit PCM 16k little-endian.</summary>
@@ -93,7 +93,7 @@ internal sealed class MicEncoder
     {
         // μ-law output is never encoded here, so μ-law formats pass the 16 kHz PCM through
         // unchanged.
-        if (!format.Ulaw && format.Rate != 16000) _resampler = new LinearResampler(16000, format.Rate);
+        if (!format.Ulaw && format.Rate != PracticeCall.SampleRate) _resampler = new LinearResampler(PracticeCall.SampleRate, format.Rate);
     }
 
     public ReadOnlySpan<byte> Encode(ReadOnlySpan<byte> pcm16k) =>

@@ -9,7 +9,7 @@ public static class AppPaths
     /// purpose and NOT Roaming: the token and the app authorisation are machine secrets
     /// bound to this machine, and must not be sync-copied into a roaming profile.
     public static readonly string DataRoot = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalbeRix", "Operator");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Product.DataCompany, Product.DataFolder);
 
     public static string LogDir => Path.Combine(DataRoot, "logs");
     public static string TokenFile => Path.Combine(DataRoot, "login.bin");
@@ -21,7 +21,7 @@ public static class AppPaths
     /// <summary>
     /// ProcessPath can be null in some hosts; then the exe is assumed next to the base directory.
     /// </summary>
-    public static string ExePath => Environment.ProcessPath ?? Path.Combine(AppDir, "ObsaTia.exe");
+    public static string ExePath => Environment.ProcessPath ?? Path.Combine(AppDir, Product.ExeName);
 
     /// <summary>
     /// Settable so the API host can be changed at startup; the default is only a fallback.

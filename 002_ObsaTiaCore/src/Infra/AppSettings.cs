@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using ObsaTia.Core.Logic;
 
 namespace ObsaTia.Core.Infra;
 
@@ -13,7 +14,7 @@ public sealed class AppSettings
     /// </summary>
     public Appearance Appearance { get; set; }
     public string Lang { get; set; } = "uz";
-    public int WrapUpSeconds { get; set; } = 15;
+    public int WrapUpSeconds { get; set; } = WrapUpText.AutoReturnSeconds;
     public bool KeepRunningInTray { get; set; } = true;
     public bool StartWithWindows { get; set; } = true;
     public bool DialpadOpen { get; set; }

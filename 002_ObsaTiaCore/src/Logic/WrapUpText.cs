@@ -49,14 +49,14 @@ public static class WrapUpText
     }
 
     /// <summary>
-    /// Rounds up to the next quarter hour; whole quarters stay put. It reuses AutoReturnSeconds
-    /// (15) as minutes, so changing that constant changes this grid.
+    /// Rounds up to the next quarter hour; whole quarters stay put.
     /// </summary>
     private static DateTimeOffset RoundUp(DateTimeOffset t)
     {
+        const int quarter = 15;
         var l = Fmt.Local(t);
         // Example: 14:07 gives (15 - 7) % 15 = 8, so 14:15; 14:30 gives 15 % 15 = 0, so unchanged.
-        var add = (AutoReturnSeconds - l.Minute % AutoReturnSeconds) % AutoReturnSeconds;
+        var add = (quarter - l.Minute % quarter) % quarter;
         var r = l.AddMinutes(add);
         // Seconds are dropped, so 14:07:40 becomes 14:15:00.
         return new DateTimeOffset(r.Year, r.Month, r.Day, r.Hour, r.Minute, 0, Fmt.Offset);

@@ -65,14 +65,11 @@ public static class Fmt
     public static string LongDate(DateTimeOffset t)
     {
         var d = Local(t);
-        // The Russian name is looked up on every call but used only when L.Ru is set; the Uzbek
-        // branch indexes UzDays itself. Both arrays rely on DayOfWeek being 0 for Sunday.
-        var dow = RuDays[(int)d.DayOfWeek];
         // «Понедельник, 31 марта» — число с месяцем не переносится посреди.
-        return L.Ru ? $"{dow}, {d.Day}\u00A0{RuMonths[d.Month - 1]}" : $"{UzDays[(int)d.DayOfWeek]}, {d.Day}-{UzMonths[d.Month - 1]}";
+        return L.Ru ? $"{RuDays[(int)d.DayOfWeek]}, {d.Day}{Nbsp}{RuMonths[d.Month - 1]}" : $"{UzDays[(int)d.DayOfWeek]}, {d.Day}-{UzMonths[d.Month - 1]}";
     }
 
-    public static string Clock3(double seconds)
+    public static string Elapsed(double seconds)
     {
         // TotalHours is not wrapped at 24, so 90000 s gives "25:00:00".
         var t = TimeSpan.FromSeconds(Math.Max(0, seconds));
@@ -87,7 +84,7 @@ public static class Fmt
         // spans return the "ago.now" text.
         if (t.TotalMinutes < 1) return L.T("ago.now");
         // неразрывный пробел — чтобы не висело «4 / мин» в конце строки
-        Func<string, string> sp = s => s.Replace(' ', '\u00A0');
+        Func<string, string> sp = s => s.Replace(' ', Nbsp);
         if (t.TotalHours < 1) return sp(L.T("ago.min", ("n", (int)t.TotalMinutes)));
         if (t.TotalDays < 1) return sp(L.T("ago.hour", ("n", (int)t.TotalHours)));
         return sp(L.T("ago.day", ("n", (int)t.TotalDays)));
@@ -97,7 +94,7 @@ public static class Fmt
     public static string ShortDate(DateTimeOffset t)
     {
         var d = Local(t);
-        return L.Ru ? $"{d.Day}\u00A0{RuMonthsShort[d.Month - 1]}" : $"{d.Day}-{UzMonthsShort[d.Month - 1]}";
+        return L.Ru ? $"{d.Day}{Nbsp}{RuMonthsShort[d.Month - 1]}" : $"{d.Day}-{UzMonthsShort[d.Month - 1]}";
     }
 
     /// <summary>Календарный день (для «сегодня»/«вчера») без времени суток.</summary>
