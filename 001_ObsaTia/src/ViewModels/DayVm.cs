@@ -24,7 +24,7 @@ public sealed class DayVm
         // then, e.g. now 14:30:15 with start 09:00:00 gives 19815 seconds.
         DateLine = Fmt.LongDate(now) + " · " + L.T("shift.since", ("t", Fmt.Clock(day.ShiftStart)));
         Greeting = Fmt.Greeting(now) + ", " + Fmt.FirstName(me.Name);
-        Shift   = Fmt.Clock3((now - day.ShiftStart).TotalSeconds);
+        Shift   = Fmt.Elapsed((now - day.ShiftStart).TotalSeconds);
 
         Kpis = day.Kpis.Select(k => new KpiVm(k)).ToList();
         // Lower Priority values come first; the index passed to QueueVm is the position after

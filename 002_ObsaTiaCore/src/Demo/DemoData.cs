@@ -124,7 +124,7 @@ public sealed class DemoData
         Contact("ct-sanjar",  "Sanjar Toshpoʻlatov","998884693953", "", "new");
 
         // --- Call history: today from 9:06, up to 38 calls, a new one every ~7-10 minutes ---
-        var it = new Random(24);
+        var random = new Random(24);
         // Snapshot of the ten contacts, so calls pick only from contacts built above. Contacts
         // added later never appear in the call history.
         var pool = Contacts.ToList();
@@ -137,12 +137,12 @@ public sealed class DemoData
             // Positions 1, 3 and 6 of every block of 8 are outbound, so three calls in eight are
             // dialed by the operator, e.g. i = 9, 11 and 14.
             var outbound = i % 8 is 1 or 3 or 6;
-            var c = pool[it.Next(pool.Count)];
-            var dur = 60 + it.Next(0, 300);
+            var c = pool[random.Next(pool.Count)];
+            var dur = 60 + random.Next(0, 300);
             var answered = t0.AddSeconds(outbound ? 14 : 6);
             // Inbound calls are always answered. Outbound calls go unanswered when Next(5) returns
             // 0, about one in five.
-            var picked = !outbound || it.Next(5) > 0;
+            var picked = !outbound || random.Next(5) > 0;
             Calls.Add(new CallDto
             {
                 Id = "call-" + i,
@@ -155,11 +155,11 @@ public sealed class DemoData
                 EndedAt = (picked ? answered : t0).AddSeconds(picked ? dur : 25),
                 ContactId = c.Id,
                 ContactName = c.Name,
-                Score = it.Next(3) != 0 ? null : 70 + it.Next(28),
+                Score = random.Next(3) != 0 ? null : 70 + random.Next(28),
                 Recordings = picked ? new List<RecordingDto> { new() { Name = "cs-demo-" + i, StartedAt = answered } } : null,
             });
             // Steps of 7 to 10 minutes: Next(0, 4) returns 0-3.
-            t0 = t0.AddMinutes(7 + it.Next(0, 4));
+            t0 = t0.AddMinutes(7 + random.Next(0, 4));
             // Checked after the call is added, so the last call may start just inside the 8-minute
             // margin before Now.
             if (t0 > Now.AddMinutes(-8)) break;
@@ -204,11 +204,11 @@ public sealed class DemoData
         });
         // Each tuple gives an id, an amount and the hour it closed today, e.g. w-2 closed at
         // 12:20. Today's totals count all three, 41,200,000 in sum.
-        foreach (var (id, amt, d) in new[] { ("w-1", 18400000L, 10), ("w-2", 9800000L, 12), ("w-3", 13000000L, 13) })
+        foreach (var (id, amt, hour) in new[] { ("w-1", 18400000L, 10), ("w-2", 9800000L, 12), ("w-3", 13000000L, 13) })
             Deals.Add(new DealDto
             {
                 Id = id, PipelineId = "p-1", StageId = "s-won", StageKind = "won",
-                Title = "Sotuv", Amount = amt, OwnerId = Me.Id, ClosedAt = At(d, 20, 0),
+                Title = "Sotuv", Amount = amt, OwnerId = Me.Id, ClosedAt = At(hour, 20, 0),
             });
 
         // --- Campaign ---

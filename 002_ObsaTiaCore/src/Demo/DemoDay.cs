@@ -69,7 +69,7 @@ public static class DemoDay
                 new(QueueKind.Task, 1, "Javlon Ergashev", "998998104455",
                     "Yetkazib berish sanasini tasdiqlash", "3 soat", L.T("stage.customer"),
                     "#14A06B", "Chilonzor Kafe", "JE", "Javlon Ergashev", Known: true),
-                new(QueueKind.Missed, 2, PhonePretty("998974120833"), "998974120833",
+                new(QueueKind.Missed, 2, Phone.Pretty("998974120833"), "998974120833",
                     L.T("queue.missedOnce"), "49 daq", L.T("incoming.unknown"),
                     "#8B8FA7", "", Initials: "33", "998974120833", Known: false),
                 new(QueueKind.Task, 2, "Sardor Rahimov", "998901234567",
@@ -132,6 +132,4 @@ public static class DemoDay
             ShiftStart = d.At(9, 2, 0),
         };
     }
-
-    private static string PhonePretty(string digits) => ObsaTia.Core.Text.Phone.Pretty(digits);
 }

@@ -21,13 +21,13 @@ public static class Mates
     }
 
     /// The label the board shows for a mate's state.
-    public static string Label(this MateState s) => s switch
+    public static string Label(this MateState s) => L.T(s switch
     {
         MateState.Free => "mate.free",
         MateState.Busy => "mate.busy",
         MateState.Break => "mate.break",
         _ => "mate.offline",
-    } is var k ? L.T(k) : "";
+    });
 
     /// Free first, then the line that is speaking, then break, then away.
     public static int Order(MateState s) => s switch

@@ -32,17 +32,16 @@ public static class StatusText
     {
         // Wrap-up is a break on the wire; only this reason turns it into its own label.
         if (s == OperatorStatus.Break && reason == WrapUpReason) return L.T("status.wrapup");
-        // The switch always yields a non-null key, so the empty-string branch is never taken.
-        return s switch { OperatorStatus.Available => "status.available", OperatorStatus.Break => "status.break", _ => "status.offline" } is { } k ? L.T(k) : "";
+        return L.T(s switch { OperatorStatus.Available => "status.available", OperatorStatus.Break => "status.break", _ => "status.offline" });
     }
 
     /// The hint shown next to the status control.
-    public static string Hint(OperatorStatus s) => (s switch
+    public static string Hint(OperatorStatus s) => L.T(s switch
     {
         OperatorStatus.Available => "status.available.hint",
         OperatorStatus.Break => "status.break.hint",
         _ => "status.offline.hint",
-    }) is var k ? L.T(k) : "";
+    });
 
     /// Why somebody is on a break. A reason without a translated label is shown as it is.
     public static string Reason(string? reason)

@@ -75,7 +75,7 @@ public sealed partial class CockpitShell : UserControl
         Status.Flyout = StatusMenu();
 
         _shiftTimer.Tick += (_, _) =>
-            ShiftText.Text = Fmt.Clock3((Clock.UtcNow() - _shiftStart).TotalSeconds);
+            ShiftText.Text = Fmt.Elapsed((Clock.UtcNow() - _shiftStart).TotalSeconds);
         // The shift clock only ticks while the shell is in the tree. Unloading stops it, so a
         // swapped-out shell does no work.
         Loaded += (_, _) => _shiftTimer.Start();
@@ -114,7 +114,7 @@ public sealed partial class CockpitShell : UserControl
         StatusDot.Style = S(status == OperatorStatus.Break ? "Dot.Warm" : "Dot.Off");
         // The clock is painted right away, so the text does not show the old value until the next
         // tick, which can take up to a second.
-        ShiftText.Text = Fmt.Clock3((Clock.UtcNow() - _shiftStart).TotalSeconds);
+        ShiftText.Text = Fmt.Elapsed((Clock.UtcNow() - _shiftStart).TotalSeconds);
     }
 
     private static string StatusText2(OperatorStatus s, string? reason) => StatusLabel.Label(s, reason);
