@@ -21,7 +21,7 @@ internal sealed class EngineWatchdog : IDisposable
     {
         _engine = engine;
         _onStall = onStall;
-        var every = TimeSpan.FromSeconds(5);
+        var every = TimeSpan.FromSeconds(StallPolicy.CheckSec);
         // The first check runs one full period after construction, then every five seconds on a
         // thread-pool thread.
         _timer = new Timer(_ => Check(), null, every, every);
@@ -63,7 +63,7 @@ internal sealed class EngineWatchdog : IDisposable
             if (!StallPolicy.MayRestart(stamps, nowUtc)) return false;
             // Only stamps younger than 30 minutes are kept, so the file never grows past the
             // window.
-            stamps = stamps.Where(t => (nowUtc - t).TotalMinutes < 30).ToList();
+            stamps = stamps.Where(t => (nowUtc - t).TotalMinutes < StallPolicy.RestartWindowMin).ToList();
             stamps.Add(nowUtc);
             File.WriteAllLines(RestartsFile, stamps.Select(t => t.ToString("o")));
             return true;

@@ -45,7 +45,7 @@ public sealed class PhoneServiceOptions
 /// </summary>
 public sealed class PhoneService : IPhone, IDisposable
 {
-    private readonly PhoneServiceOptions _o;
+    private readonly PhoneServiceOptions _options;
     private readonly SipEngine _engine;
     private readonly Ringer? _ringer;
     private EngineWatchdog? _watchdog;
@@ -65,14 +65,14 @@ public sealed class PhoneService : IPhone, IDisposable
     /// </summary>
     public PhoneService(PhoneServiceOptions? options = null)
     {
-        _o = options ?? new PhoneServiceOptions();
-        _callWaitingBeep = _o.CallWaitingBeep;
-        _engine = new SipEngine(new AudioPrefs(_o.Microphone, _o.Speaker, _o.EchoCanceller), _o.Enabled, _o.NullSound);
+        _options = options ?? new PhoneServiceOptions();
+        _callWaitingBeep = _options.CallWaitingBeep;
+        _engine = new SipEngine(new AudioPrefs(_options.Microphone, _options.Speaker, _options.EchoCanceller), _options.Enabled, _options.NullSound);
         // With Ring off no Ringer exists, so every ringer call below is null-guarded and SetAudio
         // leaves the ring setting alone.
-        if (_o.Ring)
+        if (_options.Ring)
         {
-            _ringer = new Ringer { RingAllDevices = _o.RingAllOutputs };
+            _ringer = new Ringer { RingAllDevices = _options.RingAllOutputs };
             // The ring is stopped before the engine answers, so the ring sound is already off
             // before the call's audio opens.
             _engine.BeforeAnswer += () => _ringer.Stop();
@@ -104,27 +104,27 @@ public sealed class PhoneService : IPhone, IDisposable
         }
 
         _started = true;
-        Log.Info($"phone: starting (enabled={_o.Enabled} nullSound={_o.NullSound} ring={_o.Ring})");
+        Log.Info($"phone: starting (enabled={_options.Enabled} nullSound={_options.NullSound} ring={_options.Ring})");
         // The engine is started before the watchers, so their first callback always finds a
         // running engine.
         _engine.Start();
-        if (_o.Watchdog)
+        if (_options.Watchdog)
         {
             _watchdog = new EngineWatchdog(_engine, OnStall);
         }
 
         // With no sound card there are no devices to follow, so the device watcher is skipped.
-        if (_o.WatchDevices && !_o.NullSound)
+        if (_options.WatchDevices && !_options.NullSound)
         {
             _audioWatcher = new AudioWatcher(reason => _engine.RefreshAudio($"hot-plug {reason}"));
         }
 
-        if (_o.WatchNetwork)
+        if (_options.WatchNetwork)
         {
             _networkWatcher = new NetworkWatcher(reason =>
             {
                 Log.Info($"network: {reason} — refreshing the phone's registration");
-                _engine.HandleIpChange(reason);
+                _engine.NetworkChanged(reason);
             });
         }
     }
@@ -187,7 +187,7 @@ public sealed class PhoneService : IPhone, IDisposable
 
         // Echo cancelling is not a runtime choice; it always comes from the options given at
         // construction.
-        _engine.SetAudioPrefs(new AudioPrefs(Blank(microphone), Blank(speaker), _o.EchoCanceller));
+        _engine.SetAudioPrefs(new AudioPrefs(Blank(microphone), Blank(speaker), _options.EchoCanceller));
     }
 
     /// <summary>

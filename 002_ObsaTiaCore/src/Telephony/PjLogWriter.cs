@@ -36,8 +36,7 @@ internal sealed class PjLogWriter : LogWriter
     {
         try
         {
-            var msg = entry.msg ?? "";
-            _queue.TryAdd(msg);
+            _queue.TryAdd(entry.msg ?? "");
         }
         catch
         {

@@ -294,7 +294,7 @@ internal sealed class SipEngine
     public void Reconnect(string reason) => Post(() => ReconnectCore(reason, force: true));
 
     /// <summary>Called by the network watchdog on a network change.</summary>
-    public void HandleIpChange(string reason) => Post(() => NetworkChangedCore(reason));
+    public void NetworkChanged(string reason) => Post(() => NetworkChangedCore(reason));
 
     /// <summary>Re-enumerate devices and reopen the sound device.</summary>
     public void RefreshAudio(string reason) => Post(() => RefreshAudioCore(reason, forceReopen: true));
@@ -559,9 +559,9 @@ internal sealed class SipEngine
         // Create the account only after the last retired one is released.
         if (_createPending is not null && _retiredAccounts.Count == 0)
         {
-            var atSource = _createPending;
+            var source = _createPending;
             _createPending = null;
-            if (_acc is null && _offAcc is null && _cfg is not null && SoftphonePolicy.ShouldHaveAccount(_userOff, _disabled, true)) CreateAccount(_cfg, atSource);
+            if (_acc is null && _offAcc is null && _cfg is not null && SoftphonePolicy.ShouldHaveAccount(_userOff, _disabled, true)) CreateAccount(_cfg, source);
         }
 
         SweepStaleLines(now);
@@ -792,7 +792,7 @@ internal sealed class SipEngine
                 Log.Warn($"sip: line {l.LineId}: no audio sent for 4 s — the sound device stopped; reopening (attempt {l.AudioRecoveries})");
                 RefreshAudioCore("sound stopped", forceReopen: true);
                 // The operator is told once, on the third attempt, rather than on every reopen.
-                if (l.AudioRecoveries == 3)
+                if (l.AudioRecoveries == AudioHealthPolicy.MaxRecoveries)
                     RaiseEvent(new SipEvent(SipEventKind.Error, l.ToInfo(), PhoneText.SoundDead));
             }
             else if (!l.MicHeard)
@@ -1251,10 +1251,10 @@ internal sealed class SipEngine
     {
         if (!_libOk) return;
 
-        var now0 = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         // Not forced: at most one transport rebuild every 5 s.
-        if (!force && (now0 - _lastIpChange).TotalSeconds < 5) return;
-        _lastIpChange = now0;
+        if (!force && (now - _lastIpChange).TotalSeconds < 5) return;
+        _lastIpChange = now;
 
         Log.Info($"sip: handleIpChange ({reason}) calls={_calls.Count}");
         try
@@ -1351,7 +1351,7 @@ internal sealed class SipEngine
         string remote = "";
         try { using var info = call.getInfo(); remote = info.remoteUri; } catch { }
         (d.Number, d.Display, d.Phone) = SipText.ParseRemote(remote);
-        d.CallHeader = SipText.HeaderValue(invite, _cfg?.CallHeader ?? "X-TalbeRix-Call");
+        d.CallHeader = SipText.HeaderValue(invite, _cfg?.CallHeader ?? SipConfig.DefaultCallHeader);
 
         // Registered before the first reply goes out, so pjsip's events for it find the line.
         _calls[callId] = call;
@@ -1413,7 +1413,7 @@ internal sealed class SipEngine
         // An outgoing call learns its call header from a response.
         if (d.CallHeader is null && receivedMessage is not null)
         {
-            d.CallHeader = SipText.HeaderValue(receivedMessage, _cfg?.CallHeader ?? "X-TalbeRix-Call");
+            d.CallHeader = SipText.HeaderValue(receivedMessage, _cfg?.CallHeader ?? SipConfig.DefaultCallHeader);
             if (d.CallHeader is not null) Log.Info($"sip: call {d.CallId} line={d.LineId} call id {d.CallHeader} (from a response)");
         }
         Log.Info($"sip: call {d.CallId} line={d.LineId} state={state} last={code} {reason}");

@@ -1,6 +1,3 @@
-using ObsaTia.Core.Api;
-using ObsaTia.Core.Logic;
-
 namespace ObsaTia.Core.Telephony.Audio;
 
 internal enum FormFactor
