@@ -227,7 +227,7 @@ public sealed class CoachView : UserControl
         if (_practice.Sessions.Count > 0)
         {
             col.Children.Add(new TextBlock { Text = L.T("coach.history"), Style = S("X.Label"), Margin = new Thickness(0, 6, 0, 0) });
-            foreach (var s in System.Linq.Enumerable.Take(_practice.Sessions, 6))
+            foreach (var s in _practice.Sessions.Take(6))
             {
                 var row = new Grid();
                 row.Children.Add(new TextBlock

@@ -106,7 +106,7 @@ public sealed partial class CockpitShell : UserControl
         // The start is stored so later timer ticks count from this shift start and not the one
         // given at construction.
         _shiftStart = shiftStart;
-        StatusText.Text = StatusText2(status, reason);
+        StatusText.Text = StatusLabel.Label(status, reason);
         bool live = status == OperatorStatus.Available;
         StatusPulse.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
         StatusDot.Visibility = live ? Visibility.Collapsed : Visibility.Visible;
@@ -116,8 +116,6 @@ public sealed partial class CockpitShell : UserControl
         // tick, which can take up to a second.
         ShiftText.Text = Fmt.Elapsed((Clock.UtcNow() - _shiftStart).TotalSeconds);
     }
-
-    private static string StatusText2(OperatorStatus s, string? reason) => StatusLabel.Label(s, reason);
 
     private MenuFlyout StatusMenu()
     {
@@ -343,12 +341,12 @@ public sealed partial class CockpitShell : UserControl
         Chrome(vm, "call", true);
         Toast.Content = null;
         Work.Content = new Customer360(vm, true, true);
-        var digits = new DesignPhone();
+        var phone = new DesignPhone();
         var t = DateTime.UtcNow;
-        var tick = new LiveCall(new PhoneCall(1, true, "998901234567", vm.Caller.Title, "998901234567",
+        var call = new LiveCall(new PhoneCall(1, true, "998901234567", vm.Caller.Title, "998901234567",
                                               CallState.Connected, false, false, t.AddSeconds(-262), t.AddSeconds(-252)), vm.Caller) { Notes = notes };
-        tick.Tick(t);
-        PhonePane.Content = new PhoneLive(vm, tick, digits, recording: true);
+        call.Tick(t);
+        PhonePane.Content = new PhoneLive(vm, call, phone, recording: true);
     }
 
     public void ShowSettings(DayVm vm)

@@ -156,8 +156,7 @@ public sealed partial class HistoryView : UserControl, IComponentConnector
         _tick.Stop();
         Detail.Children.Clear();
 
-        CallDto? fallback = _calls.FirstOrDefault(x => x.Id == id);
-        CallDto? c = fallback;
+        CallDto? c = _calls.FirstOrDefault(x => x.Id == id);
         bool denied = false;
         // Start from the local list entry so a failed or forbidden detail fetch still shows the
         // header. A 403 only sets a flag that turns the empty-recording text into the no-access

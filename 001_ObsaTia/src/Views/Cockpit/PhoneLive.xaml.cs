@@ -42,7 +42,7 @@ public sealed partial class PhoneLive : UserControl
         if (saveContact is not null)
         {
             SaveContact.Visibility = Visibility.Visible;
-            SaveContactText!.Text = L.T("call.addContact");
+            SaveContactText.Text = L.T("call.addContact");
             SaveContact.Click += (_, _) => saveContact();
         }
 
@@ -114,10 +114,10 @@ public sealed partial class PhoneLive : UserControl
         var f = new MenuFlyout();
         var blind = new MenuFlyoutItem
             { Text = L.T("transfer.blind", ("who", m.Name)), Icon = new FontIcon { Glyph = "\uE8AB" } };
-        blind.Click += (_, _) => _phone.BlindTransfer(_call.LineId, m.Ext!);
+        blind.Click += (_, _) => _phone.BlindTransfer(_call.LineId, m.Ext);
         var attended = new MenuFlyoutItem
             { Text = L.T("transfer.attended", ("who", m.Name)), Icon = new FontIcon { Glyph = "\uE717" } };
-        attended.Click += (_, _) => _phone.StartConsult(_call.LineId, m.Ext!);
+        attended.Click += (_, _) => _phone.StartConsult(_call.LineId, m.Ext);
         f.Items.Add(blind); f.Items.Add(attended);
         f.ShowAt(TeamHost);
     }

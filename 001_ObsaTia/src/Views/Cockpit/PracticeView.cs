@@ -159,7 +159,7 @@ public sealed class PracticeView : UserControl
     }
 
     // Прервать разговор, если ушли с экрана.
-    private void StopCallCore()
+    private void StopCall()
     {
         // Cancellation comes first so a pending start stops as well. HangUp is a no-op when no
         // call exists yet.
@@ -167,7 +167,6 @@ public sealed class PracticeView : UserControl
         _call?.HangUp();
     }
 
-    private void StopCall() => StopCallCore();
     private async Task StartAsync(string scenario, AppSettings settings)
     {
         Line(L.T("practice.starting"));

@@ -30,7 +30,7 @@ public sealed partial class SettingsView : UserControl
         // subscribers.
         Sections.Children.Add(Row(L.T("settings.lang"), L.T("settings.lang.text"),
             Segments(new[] { ("uz", "Oʻzbekcha"), ("ru", "Русский") }, L.Lang,
-                lang => { App.Settings.Lang = lang; App.Settings.Save(null); L.Set(lang); LanguageChanged?.Invoke(); })));
+                lang => { App.Settings.Lang = lang; App.Settings.Save(); L.Set(lang); LanguageChanged?.Invoke(); })));
     }
     public event System.Action? LanguageChanged;
     void OnTheme() => BuildThemeCards();
@@ -124,9 +124,9 @@ public sealed partial class SettingsView : UserControl
         for (int i = 0; i < 4; i++)
         {
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var tickImg = new Border { BorderBrush = Ui.Solid(line), BorderThickness = new Thickness(0.5), CornerRadius = new CornerRadius(2),
+            var tile = new Border { BorderBrush = Ui.Solid(line), BorderThickness = new Thickness(0.5), CornerRadius = new CornerRadius(2),
                 Child = new Rectangle { Width = 10, Height = 5, RadiusX = 1, RadiusY = 1, Fill = Ui.Solid(i == 3 ? accent : muted), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(3, 0, 0, 0) } };
-            Grid.SetColumn(tickImg, i); row.Children.Add(tickImg);
+            Grid.SetColumn(tile, i); row.Children.Add(tile);
         }
         list.Children.Add(row);
         // Each line is 9 px shorter on the right than the one above: margins 0, 9, 18 and 27.

@@ -4,7 +4,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using WUIControl = Microsoft.UI.Xaml.Controls.Control;
 
 namespace ObsaTia.Views.Parts;
 
@@ -30,18 +29,18 @@ public sealed partial class AiTip : UserControl
             // Relies on the XAML tree: the root Border holds a Grid whose third child is the
             // Copy/Other button stack and whose second child is the text column; reordering the
             // XAML breaks these casts.
-            var outer = (StackPanel)((Grid)((Border)Content).Child).Children[2];
-            ((Grid)((Border)Content).Child).Children.Remove(outer);
-            foreach (UIElement c in outer.Children) ((Button)c).HorizontalAlignment = HorizontalAlignment.Left;
-            outer.Orientation = Orientation.Horizontal;
+            var buttons = (StackPanel)((Grid)((Border)Content).Child).Children[2];
+            ((Grid)((Border)Content).Child).Children.Remove(buttons);
+            foreach (UIElement c in buttons.Children) ((Button)c).HorizontalAlignment = HorizontalAlignment.Left;
+            buttons.Orientation = Orientation.Horizontal;
             // With the label hidden, the Other button shows only its icon, so the tooltip set
             // below carries its text.
             OtherText.Visibility = Visibility.Collapsed;
             // Assumes the stack holds exactly Copy then Other, each a Button.
-            ToolTipService.SetToolTip((Button)outer.Children[1], OtherText.Text);
+            ToolTipService.SetToolTip(buttons.Children[1], OtherText.Text);
             Source.TextWrapping = TextWrapping.Wrap;
-            outer.Margin = new Thickness(0, 4, 0, 0);
-            ((StackPanel)((Grid)((Border)Content).Child).Children[1]).Children.Add(outer);
+            buttons.Margin = new Thickness(0, 4, 0, 0);
+            ((StackPanel)((Grid)((Border)Content).Child).Children[1]).Children.Add(buttons);
         }
     }
 }

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using WUIControl = Microsoft.UI.Xaml.Controls.Control;
 
 namespace ObsaTia.Views.Parts;
 
@@ -59,16 +58,16 @@ public sealed class Celebration : UserControl
         Loaded += (_, _) =>
         {
             var sb = new Storyboard();
-            fx(scale, "ScaleX", 0.8, 1, 420, sb);
-            fx(scale, "ScaleY", 0.8, 1, 420, sb);
+            Animate(scale, "ScaleX", 0.8, 1, 420, sb);
+            Animate(scale, "ScaleY", 0.8, 1, 420, sb);
             // Fade finishes in 200 ms while the scale runs 420 ms, so the card is fully visible
             // before it settles.
-            fx(card, "Opacity", 0, 1, 200, sb);
+            Animate(card, "Opacity", 0, 1, 200, sb);
             sb.Begin();
         };
     }
 
-    private static void fx(DependencyObject target, string prop, double from, double to, double ms, Storyboard sb)
+    private static void Animate(DependencyObject target, string prop, double from, double to, double ms, Storyboard sb)
     {
         var a = new DoubleAnimation { From = from, To = to,
             Duration = TimeSpan.FromMilliseconds(ms),

@@ -83,7 +83,7 @@ public sealed partial class Customer360 : UserControl
         // The call button rides the value end of the identity row.
         if (call is not null)
         {
-            var went = new Button
+            var callButton = new Button
             {
                 Style = S("B.Live"), MinHeight = 40, CornerRadius = new(10),
                 Padding = new(14, 0, 14, 0), Margin = new(0, 10, 0, 0),
@@ -98,10 +98,10 @@ public sealed partial class Customer360 : UserControl
                     },
                 },
             };
-            went.Click += (_, _) => call();
+            callButton.Click += (_, _) => call();
             // The action chip rides its own line beneath the value,
             // right-aligned.
-            ((StackPanel)Value.Parent).Children.Add(went);
+            ((StackPanel)Value.Parent).Children.Add(callButton);
         }
 
         // The first view is always the overview, whatever mode the card is in.

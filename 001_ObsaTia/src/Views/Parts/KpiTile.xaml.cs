@@ -1,24 +1,18 @@
+using Microsoft.UI.Xaml.Controls;
+using ObsaTia.ViewModels;
+
 namespace ObsaTia.Views.Parts
 {
-    /// <summary>
-    /// KpiTile
-    /// </summary>
-    public sealed partial class KpiTile : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class KpiTile : UserControl
     {
-        /// <summary>
-        /// K
-        /// </summary>
-        public global::ObsaTia.ViewModels.KpiVm K
-        {
-            get;
-        }
+        public KpiVm K { get; }
 
-        public KpiTile(global::ObsaTia.ViewModels.KpiVm k)
+        public KpiTile(KpiVm k)
         {
             // Set before InitializeComponent: the x:Bind paths read K, and K is get-only with no
             // change notification.
             K = k;
-            this.InitializeComponent();
+            InitializeComponent();
         }
     }
 }

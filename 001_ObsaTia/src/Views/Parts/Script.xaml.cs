@@ -1,24 +1,18 @@
+using Microsoft.UI.Xaml.Controls;
+using ObsaTia.ViewModels;
+
 namespace ObsaTia.Views.Parts
 {
-    /// <summary>
-    /// Script
-    /// </summary>
-    public sealed partial class Script : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class Script : UserControl
     {
-        /// <summary>
-        /// Vm
-        /// </summary>
-        public global::ObsaTia.ViewModels.DayVm Vm
-        {
-            get;
-        }
+        public DayVm Vm { get; }
 
-        public Script(global::ObsaTia.ViewModels.DayVm vm)
+        public Script(DayVm vm)
         {
             // Assigned first because x:Bind to Vm.Steps and the title reads Vm, which raises no
             // change notification.
             Vm = vm;
-            this.InitializeComponent();
+            InitializeComponent();
         }
     }
 }

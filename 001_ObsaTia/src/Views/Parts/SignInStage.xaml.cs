@@ -80,7 +80,7 @@ public sealed partial class SignInStage : UserControl, IComponentConnector
         LoginLabel.Text = L.T("signin.login");
         PasswordLabel.Text = L.T("signin.password");
         Remember.Text = L.T("signin.remember");
-        Submit2.Text = L.T("signin.submit");
+        SubmitText.Text = L.T("signin.submit");
         StatLabel1.Text = L.T("kpi.calls") + " · " + L.T("period.today").ToLowerInvariant();
         StatLabel2.Text = L.T("kpi.sales");
         StatValue2.Text = L.T("mot.streak", ("n", 4));
@@ -115,7 +115,7 @@ public sealed partial class SignInStage : UserControl, IComponentConnector
         _busy = true;
         SubmitButton.IsEnabled = false;
         Error.Visibility = Visibility.Collapsed;
-        Submit_Text_Busy(true);
+        SetSubmitBusy(true);
         // Submit must return null on success; any non-null string, even empty, is shown as the
         // error. If Submit throws, _busy stays true and the button stays disabled, so every later
         // submit is ignored.
@@ -123,14 +123,14 @@ public sealed partial class SignInStage : UserControl, IComponentConnector
         // State is restored before the error is shown, so the operator can retry right after a
         // failure.
         _busy = false;
-        Submit_Text_Busy(false);
+        SetSubmitBusy(false);
         SubmitButton.IsEnabled = true;
         if (err != null) ShowError(err);
     }
 
-    void Submit_Text_Busy(bool busy)
+    void SetSubmitBusy(bool busy)
     {
-        Submit2.Text = busy ? L.T("signin.busy") : L.T("signin.submit");
+        SubmitText.Text = busy ? L.T("signin.busy") : L.T("signin.submit");
     }
 
     void ShowError(string text)

@@ -52,16 +52,14 @@ public sealed class TaskItem
         Title = t.Title;
         // A task is overdue only when it has a due time strictly before now; a task without a due
         // time is never overdue.
-        var due = t.DueAt is { } d ? d < now : false;
-        Overdue = due;
-        var when = t.DueAt switch
+        Overdue = t.DueAt is { } d && d < now;
+        Due = t.DueAt switch
         {
             null => "",
             var d2 when !Overdue => L.T("home.due", ("t", Fmt.Clock(d2.Value))),
             var d2 => L.T("home.overdue") + " · " + Fmt.Clock(d2.Value),
         };
         Who = t.ContactName;
-        Due = when;
         Phone = t.ContactPhone ?? "";
     }
     public TaskDto Task { get; }
