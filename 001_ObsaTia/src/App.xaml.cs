@@ -210,7 +210,7 @@ public partial class App : Application
         });
         _app.Start(updater);
 
-        var deep = a.FirstOrDefault(x => x.StartsWith("talberix:", StringComparison.OrdinalIgnoreCase));
+        var deep = a.FirstOrDefault(x => x.StartsWith(Core.Product.Scheme + ":", StringComparison.OrdinalIgnoreCase));
         // a tray launch stays in the tray
         if (idx("--tray") < 0) _window.Activate();
         // The deep link is handled after Start so the cockpit is running when it navigates.
@@ -306,7 +306,7 @@ public partial class App : Application
 
     private void OnForwarded(string[] args)
     {
-        var deep = args.FirstOrDefault(a => a.StartsWith("talberix:", StringComparison.OrdinalIgnoreCase));
+        var deep = args.FirstOrDefault(a => a.StartsWith(Core.Product.Scheme + ":", StringComparison.OrdinalIgnoreCase));
         // A deep link takes priority over every other forwarded flag.
         if (deep != null) { _app?.DeepLink(deep); return; }
         // A forwarded --tray launch leaves this instance as it is, without bringing the window

@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
     {
         _shots = screenshotMode;
         InitializeComponent();
-        Title = "TalbeRix Operator";
+        Title = Core.Product.Title;
         ExtendsContentIntoTitleBar = true;
         AppWindow.TitleBar.PreferredHeightOption = Microsoft.UI.Windowing.TitleBarHeightOption.Tall;
         try { AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico")); }
@@ -208,7 +208,6 @@ public sealed partial class MainWindow : Window
         var d = Demo();
         if (appearance.HasValue) App.Theme.Set(appearance.Value);
         var known = new ViewModels.CallerVm(d.Caller());
-        Views.Cockpit.CockpitShell? shell = null;
         ViewModels.DayVm Day(bool empty = false) =>
             new(Core.Demo.DemoDay.Day(d, empty), d.Me, d.Company, d.Now, known);
 
@@ -218,7 +217,7 @@ public sealed partial class MainWindow : Window
             Host(page, page.DragRegion);
             return;
         }
-        shell = new Views.Cockpit.CockpitShell(_shots);
+        var shell = new Views.Cockpit.CockpitShell(_shots);
         shell.ThemeApplied += PaintChrome;
         // Navigation rebuilds the day each time so the settings and home screens start from fresh
         // demo data.

@@ -16,7 +16,7 @@ public static class Program
         Args = args;
         Log.Init("app");
         Log.Cleanup();
-        Log.Info($"=== TalbeRix Operator {AppInfo.Version} start; args=[{string.Join(' ', args)}]");
+        Log.Info($"=== {Core.Product.Title} {AppInfo.Version} start; args=[{string.Join(' ', args)}]");
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log.Error("unhandled", e.ExceptionObject as Exception);
         // First-chance logging catches every throw, even handled ones, so it is only turned on
         // when asked for.

@@ -13,7 +13,7 @@ internal static class PhoneCheckRun
 {
     public static int Run(string[] args)
     {
-        string? cfg = Arg(args, "--phone-check"), out_ = Arg(args, "--out");
+        string? cfg = Arg(args, "--phone-check"), outFile = Arg(args, "--out");
         if (cfg == null || !File.Exists(cfg))
         {
             Console.Error.WriteLine("usage: --phone-check <desktop-config.json> [--dial N] [--out file]");
@@ -21,7 +21,7 @@ internal static class PhoneCheckRun
         }
         // The file is overwritten, and AutoFlush keeps every line already written if the run later
         // crashes.
-        StreamWriter? w = out_ == null ? null : new StreamWriter(out_, false) { AutoFlush = true };
+        StreamWriter? w = outFile == null ? null : new StreamWriter(outFile, false) { AutoFlush = true };
         void Line(string s) { Console.WriteLine(s); w?.WriteLine(s); Log.Info("phone-check: " + s); }
 
         try

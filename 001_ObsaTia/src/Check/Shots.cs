@@ -16,7 +16,7 @@ internal static class Shots
     private static readonly string[] Screens = { "signin", "home", "incoming-known", "incoming-new", "call", "idle", "settings" };
     // The small size is only rendered for these screens, to keep the run bounded.
     private static readonly string[] Small = { "home", "incoming-known", "call" };
-    private static readonly Appearance[] Themes3 =
+    private static readonly Appearance[] ShotThemes =
         { Appearance.Dark, Appearance.Light, Appearance.TwoTone };
 
     private static string ThemeName(Appearance a) => a switch
@@ -46,11 +46,11 @@ internal static class Shots
             window.PlaceForShots(1441, 901, 1);
             await Task.Delay(300);
 
-            foreach (var (w, hh) in new[] { (1440, 900), (1280, 800) })
+            foreach (var (w, h) in new[] { (1440, 900), (1280, 800) })
             {
-                window.PlaceForShots(w, hh, 1);
+                window.PlaceForShots(w, h, 1);
                 await Task.Delay(400);
-                foreach (var theme in Themes3)
+                foreach (var theme in ShotThemes)
                 {
                     for (int i = 0; i < Screens.Length; i++)
                     {
@@ -59,8 +59,8 @@ internal static class Shots
                         if (w == 1280 && Array.IndexOf(Small, Screens[i]) < 0) continue;
                         // The number is the screen's 1-based position in Screens, two digits wide,
                         // e.g. "02" for "home".
-                        var file = Path.Combine(dir, $"A-{ThemeName(theme)}-{i + 1:00}-{Screens[i]}-{L.Lang}-{w}x{hh}.png");
-                        await Shoot(window, Screens[i], theme, window.ShotRoot, w, hh, file, only, log);
+                        var file = Path.Combine(dir, $"A-{ThemeName(theme)}-{i + 1:00}-{Screens[i]}-{L.Lang}-{w}x{h}.png");
+                        await Shoot(window, Screens[i], theme, window.ShotRoot, w, h, file, only, log);
                     }
                 }
             }
@@ -68,7 +68,7 @@ internal static class Shots
             // At scale 2 the host is captured at 2880x1800, twice 1440x900.
             window.PlaceForShots(1440, 900, 2);
             await Task.Delay(600);
-            foreach (var theme in Themes3)
+            foreach (var theme in ShotThemes)
                 foreach (var (n, screen) in new[] { (2, "home"), (3, "incoming-known") })
                 {
                     // Here n is written by hand and matches the screen's position in Screens, and

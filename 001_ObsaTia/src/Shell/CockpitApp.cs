@@ -26,7 +26,7 @@ internal sealed class CockpitApp : IDisposable
     private readonly MainWindow _win;
     private readonly Workspace _ws;
     private readonly IPhone _phone;
-    private readonly DispatcherQueue _q;
+    private readonly DispatcherQueue _dispatcher;
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
 
     private CockpitShell? _shell;
@@ -56,10 +56,10 @@ internal sealed class CockpitApp : IDisposable
         _win = win;
         _ws = ws;
         _phone = phone;
-        _q = DispatcherQueue.GetForCurrentThread();
+        _dispatcher = DispatcherQueue.GetForCurrentThread();
         _snap = phone.Snapshot;
-        _phone.Changed += s => _q.TryEnqueue(() => OnSnapshot(s));
-        _phone.Event += e => _q.TryEnqueue(() => OnPhoneEvent(e));
+        _phone.Changed += s => _dispatcher.TryEnqueue(() => OnSnapshot(s));
+        _phone.Event += e => _dispatcher.TryEnqueue(() => OnPhoneEvent(e));
 
         _ws.Changed += () =>
         {
@@ -161,7 +161,7 @@ internal sealed class CockpitApp : IDisposable
     private void Command(string text)
     {
         var digits = Core.Text.Phone.DigitsOf(text);
-        // The top bar doubles as a dialer: digits that reach a number place a call — straight into Your current call
+        // The top bar doubles as a dialer: digits that reach a number place a call — straight into the current call
         if (digits.Length >= 3 && digits.Length >= text.Count(char.IsLetterOrDigit) - 1) Dial(text);
         else { _contactsQuery = text; Go("contacts"); }        // a name searches the whole directory
     }
@@ -175,7 +175,7 @@ internal sealed class CockpitApp : IDisposable
         return vm;
     }
 
-    /// <summary>Renders the work stage and the Your current call card (ring/call/wrap-up).</summary>
+    /// <summary>Renders the work stage and the current-call card (ring/call/wrap-up).</summary>
     private void Render()
     {
         if (_shell == null) return;
@@ -248,7 +248,7 @@ internal sealed class CockpitApp : IDisposable
         return view;
     }
 
-    /// <summary>The Your current call card mirrors registration and busy lines — unless a call, a ring or a
+    /// <summary>The current-call card mirrors registration and busy lines — unless a call, a ring or a
     /// wrap-up owns it, or the operator is mid-dial.</summary>
     private void RenderPhoneIfIdle()
     {

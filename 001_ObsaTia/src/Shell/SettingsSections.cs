@@ -108,14 +108,14 @@ static class SettingsSections
         };
         var rowR = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         rowR.Children.Add(status); rowR.Children.Add(check);
-        more.Children.Add(SettingsView.Row("TalbeRix Operator", "", rowR));
+        more.Children.Add(SettingsView.Row(Product.Title, "", rowR));
 
         // Account
         more.Children.Add(Heading(L.T("settings.account")));
-        var out2 = new Button { Style = S("B.HotSoft"), Content = L.T("menu.signout"), MinHeight = 34, CornerRadius = new(9) };
-        out2.Click += (_, _) => h.SignOut();
+        var signOut = new Button { Style = S("B.HotSoft"), Content = L.T("menu.signout"), MinHeight = 34, CornerRadius = new(9) };
+        signOut.Click += (_, _) => h.SignOut();
         more.Children.Add(SettingsView.Row(ws.Me.Name,
-            L.T("misc.ext", ("ext", ws.Me.Ext ?? "")) + " · " + ws.Company.Name, out2));
+            L.T("misc.ext", ("ext", ws.Me.Ext ?? "")) + " · " + ws.Company.Name, signOut));
     }
 
     static FrameworkElement Heading(string text) =>

@@ -64,7 +64,7 @@ public sealed class ThemeService
         // Re-choosing the current appearance neither saves nor raises Changed.
         if (_settings.Appearance == a) return;
         _settings.Appearance = a;
-        _settings.Save(null);
+        _settings.Save();
         Log.Info($"theme: {a} -> {Resolved}");
         Changed?.Invoke();
     }
