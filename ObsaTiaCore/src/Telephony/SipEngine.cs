@@ -761,16 +761,16 @@ internal sealed class SipEngine
                 l.MicSwitchChecked = true;
                 if (AudioEndpoints.EnsureMicrophoneOn(_captureEndpointId) is { } mic)
                 {
-                    // Item1 true means the microphone had been muted and was switched on.
-                    // Otherwise Item2 is its volume, warned about below 5 %.
-                    if (mic.Item1)
+                    // A microphone that was switched on had been muted. Otherwise its volume is
+                    // warned about below 5 %.
+                    if (mic.SwitchedOn)
                     {
                         Log.Warn($"sip: line {l.LineId}: the microphone was muted in Windows — switched it on");
                         RaiseEvent(new SipEvent(SipEventKind.Error, l.ToInfo(), PhoneText.MicWasMuted));
                     }
-                    else if (mic.Item2 < 0.05f)
+                    else if (mic.Volume < 0.05f)
                     {
-                        Log.Warn($"sip: line {l.LineId}: Windows microphone volume is {mic.Item2:P0}");
+                        Log.Warn($"sip: line {l.LineId}: Windows microphone volume is {mic.Volume:P0}");
                         RaiseEvent(new SipEvent(SipEventKind.Error, l.ToInfo(), PhoneText.MicQuiet));
                     }
                 }
